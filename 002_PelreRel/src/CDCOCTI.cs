@@ -17,6 +17,27 @@ namespace PelreRel
     public class CDCOCTI
     {
 
+        /// <summary>
+        /// JobState codes of the DALRIVIK calls file: 1 ring, 2 active, 3 terminated, 4 on hold.
+        /// </summary>
+        public enum TAPIState { IDLE = 1, RINGING = 2, ENDED = 3, ONHOLD = 4 }
+
+        /// <summary>
+        /// JobMode codes of the DALRIVIK calls file.
+        /// </summary>
+        public enum CallMode { INBOUND = 1, OUTBOUND = 2 }
+
+        /// <summary>
+        /// OpenCTIObject_Call.CallDirection (OpenCTIBasics.CALLTYPE_*).
+        /// </summary>
+        public enum CallDirection { INBOUND = 1, OUTBOUND = 2 }
+
+        /// <summary>
+        /// OpenCTIObject_Action.Perform codes (OpenCTIBasics.ACTION_*); the L... values are the
+        /// acknowledged ones.
+        /// </summary>
+        public enum Perform { START = 10, LSTART = 11, ANSWER = 20, LANSWER = 21, TRANSFER = 30, LTRANSFER = 31, HOLD = 40, LHOLD = 41, HANGUP = 50, LHANGUP = 51 }
+
         private static log4net.ILog log = log4net.LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
         private const int TIME_INTERVAL_IN_MILLISECONDS = 500;
         private const int TIMER_COUNTER_TO_LOG = 60;

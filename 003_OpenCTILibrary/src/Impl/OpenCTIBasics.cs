@@ -7,9 +7,6 @@ using System.Web;
 using System.Xml.XPath;
 using log4net;
 using System.Web.Script.Serialization;
-using SW_XmlCore.Impl;
-using SW_Utils.Api;
-using SW_XmlCore.Domain.Services;
 
 namespace OpenCTILibrary.Impl
 {

@@ -3,11 +3,9 @@ using System.Reflection;
 using System.Runtime.Remoting;
 using System.Runtime.Remoting.Lifetime;
 using System.Collections.Generic;
-using SW_Utils.Api;
 using System.Collections;
 using log4net;
 using System.Web.Script.Serialization;
-using SW_XmlCore.Api;
 using OpenCTILibrary.Domain.Entities;
 using OpenCTILibrary.Domain.Aggregates;
 

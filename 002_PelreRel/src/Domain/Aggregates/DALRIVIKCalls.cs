@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using PelreRel.Domain.Entities;
-using CALVAREL.BaseTypes.Types;
 
 
 using log4net;

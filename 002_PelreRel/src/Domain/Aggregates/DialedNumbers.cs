@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using PelreRel.Domain.Entities;
-using CALVAREL.BaseTypes.Types;
 using System.Reflection;
 
 

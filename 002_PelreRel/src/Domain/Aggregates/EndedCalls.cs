@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using PelreRel.Domain.Entities;
-using CALVAREL.BaseTypes.Types;
 using System.Reflection;
 
 

@@ -362,10 +362,10 @@ namespace PelreRel.Domain.Services
                             //Type: AT_NORMAL
                             if (string.IsNullOrEmpty(cdccall.ConnectedID))
                             {
-                                SetNumberAndAlt(From, cdccall.ForeignTel, true, PelreRel.DALRIVIKBaseService.cutAtInbound, PelreRel.DALRIVIKBaseService.addPrefixInbound);
+                                SetNumberAndAlt(From, cdccall.ForeignTel, true, DALRIVIKBaseService.cutAtInbound, DALRIVIKBaseService.addPrefixInbound);
                             }
                             else {
-                                SetNumberAndAlt(From, cdccall.ConnectedID, true, PelreRel.DALRIVIKBaseService.cutAtInbound, PelreRel.DALRIVIKBaseService.addPrefixInbound);
+                                SetNumberAndAlt(From, cdccall.ConnectedID, true, DALRIVIKBaseService.cutAtInbound, DALRIVIKBaseService.addPrefixInbound);
                                 log.Debug(String.Format("ConnectedID {0} is set at inbound and will be used instead of ForeignTel {1} as caller Number...", cdccall.ConnectedID, cdccall.ForeignTel));
                             }
                             SetNumberAndAlt(To, cdccall.OwnerTel);
@@ -464,11 +464,11 @@ namespace PelreRel.Domain.Services
                         //Type: AT_NORMAL
                         if (string.IsNullOrEmpty(cdccall.ConnectedID))
                         {
-                            SetNumberAndAlt(From, cdccall.ForeignTel, true, PelreRel.DALRIVIKBaseService.cutAtInbound, PelreRel.DALRIVIKBaseService.addPrefixInbound);
+                            SetNumberAndAlt(From, cdccall.ForeignTel, true, DALRIVIKBaseService.cutAtInbound, DALRIVIKBaseService.addPrefixInbound);
                         }
                         else
                         {
-                            SetNumberAndAlt(From, cdccall.ConnectedID, true, PelreRel.DALRIVIKBaseService.cutAtInbound, PelreRel.DALRIVIKBaseService.addPrefixInbound);
+                            SetNumberAndAlt(From, cdccall.ConnectedID, true, DALRIVIKBaseService.cutAtInbound, DALRIVIKBaseService.addPrefixInbound);
                             log.Debug(String.Format("ConnectedID {0} is set at inbound and will be used instead of ForeignTel {1} as caller Number...", cdccall.ConnectedID, cdccall.ForeignTel));
                         }
                         SetNumberAndAlt(To, cdccall.OwnerTel);

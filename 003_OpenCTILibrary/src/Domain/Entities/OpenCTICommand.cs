@@ -18,6 +18,14 @@ namespace OpenCTILibrary.Domain.Entities
         private String created;
         private Dictionary<String, String> parameters;
 
+        /// <summary>
+        /// Perform codes read by the connector (OpenCTIBasics.COMMAND_*).
+        /// </summary>
+        public enum performTypes
+        {
+            reloadSettings = 7
+        }
+
         public int CommandId
         {
             get { return commandId; }
