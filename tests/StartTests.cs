@@ -1,4 +1,5 @@
 using System.IO;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Xunit;
 
@@ -9,19 +10,30 @@ namespace CDCOCTI.Tests
         [Fact]
         public void ConnectorStartsKeepsRunningAndLogs()
         {
-            var p = TestEnv.Start("OCTI/CDCOCTI.exe", "http://127.0.0.1:9/OpenCTIWebService/OpenCTI.asmx/ someone secret");
-            try
+            using (var connector = new Running("OCTI/CDCOCTI.exe", "http://127.0.0.1:9/OpenCTIWebService/OpenCTI.asmx/ someone secret"))
             {
-                Assert.True(TestEnv.WaitForLine(p, "CDCOCTI 1.0.0.0 started..."));
-                Assert.True(TestEnv.WaitForLine(p, "using URL http://127.0.0.1:9/OpenCTIWebService/OpenCTI.asmx/ for user someone"));
+                Assert.True(connector.WaitFor("CDCOCTI 1.0.0.0 started..."));
+                Assert.True(connector.WaitFor("using URL http://127.0.0.1:9/OpenCTIWebService/OpenCTI.asmx/ for user someone"));
                 Thread.Sleep(1500);
-                Assert.False(p.HasExited);
+                Assert.False(connector.Process.HasExited);
                 string log = Path.Combine(TestEnv.Home, "CTI Data Connector for Salesforce 5", "logs", "CDCOCTI.log");
                 Assert.Contains("CDCOCTI running for user", TestEnv.ReadShared(log));
             }
-            finally
+        }
+
+        [Fact]
+        public void ConnectorEndsWhenThePhoneClientEnds()
+        {
+            string log = Path.Combine(TestEnv.Home, "CTI Data Connector for Salesforce 5", "logs", "CDCOCTI.log");
+            string found = "has been found for the first time";
+            int seen = File.Exists(log) ? Regex.Matches(TestEnv.ReadShared(log), found).Count : 0;
+            using (var phone = new Running("DALRIVIK", "200"))
+            using (var connector = new Running("OCTI/CDCOCTI.exe", "http://127.0.0.1:9/OpenCTIWebService/OpenCTI.asmx/ someone secret"))
             {
-                TestEnv.Stop(p);
+                Assert.True(phone.WaitFor("ready"));
+                Assert.True(TestEnv.WaitUntil(() => Regex.Matches(TestEnv.ReadShared(log), found).Count > seen, 15000));
+                phone.Dispose();
+                Assert.True(connector.WaitFor("CDCOCTI ended.", 15000));
             }
         }
     }

@@ -39,8 +39,7 @@ namespace PelreRel.Domain.Entities
         public static string LocalSameAreaRule = "";
 
         /// <summary>
-        /// Type codes used by the constructor; SAMEAREA is never assigned by the classification
-        /// there, so its branch further down is not reached.
+        /// Type codes used by the constructor.
         /// </summary>
         public const int NUMBER_FORMAT_TYPE_UNDEFINED = 0;
         public const int NUMBER_FORMAT_TYPE_INTERNATIONAL = 1;
@@ -133,7 +132,7 @@ namespace PelreRel.Domain.Entities
                     theNumber.StartsWith(sLocalSameAreaRule)
                     )
             {
-                iPhoneNumberType = NUMBER_FORMAT_TYPE_LONGDISTANCE;
+                iPhoneNumberType = NUMBER_FORMAT_TYPE_SAMEAREA;
             }
             else
             {

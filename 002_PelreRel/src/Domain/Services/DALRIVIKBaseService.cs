@@ -293,8 +293,20 @@ namespace PelreRel.Domain.Services
 
 
     /// <summary>
+    /// The call commands go to the phone client through command files when a debugger is attached,
+    /// and where COM activation does not exist (not Windows); otherwise through the COM object.
+    /// </summary>
+    private static bool useCommandFiles
+    {
+      get
+      {
+        return System.Diagnostics.Debugger.IsAttached || Environment.OSVersion.Platform != PlatformID.Win32NT;
+      }
+    }
+
+    /// <summary>
     /// One COM instance is shared across the process and created on first use. Dial and the other
-    /// commands create it only when no debugger is attached.
+    /// commands create it only when they do not use the command files.
     /// </summary>
     public static DALRIVIKApp dalrivikApp
     {
@@ -655,8 +667,8 @@ namespace PelreRel.Domain.Services
     }
 
     /// <summary>
-    /// Places the call through the COM object, or through the debug command file when a debugger is
-    /// attached. It then registers an outbound action for the returned call id unless one already
+    /// Places the call through the COM object, or through the command file (useCommandFiles). It
+    /// then registers an outbound action for the returned call id unless one already
     /// exists. When an action already exists, the result stays false.
     /// </summary>
     public Boolean Dial(String number, string objectID, string objectName, string objectType)
@@ -668,10 +680,10 @@ namespace PelreRel.Domain.Services
 
         string sResult;
 
-        if (System.Diagnostics.Debugger.IsAttached == true)
+        if (useCommandFiles)
         {
           sResult = WriteDebugCommandFile("MakeCall", number, "", true);
-          // A missing or non-numeric debug reply gives call id 0.
+          // A missing or non-numeric reply gives call id 0.
           callID = SWUtil.strToIntDef(sResult, 0);
         }
         else
@@ -763,7 +775,7 @@ namespace PelreRel.Domain.Services
           // The client works with its own call ids. transformCallId maps the id from the CRM onto
           // that id, and getCallIdForLog shows both when they differ.
           tapi_callid=dalrivikSwitchedCallIdService.transformCallId(switchedCallIds, callID);
-          if(System.Diagnostics.Debugger.IsAttached == true) {
+          if(useCommandFiles) {
             sResult = WriteDebugCommandFile("AnswerCall", tapi_callid.ToString(), "", true);
             functionReturnValue = SWUtil.isStrYes(sResult);
           } else {
@@ -773,9 +785,8 @@ namespace PelreRel.Domain.Services
         }else{
           int tapi_callid = dalrivikSwitchedCallIdService.transformCallId(switchedCallIds, callID);
           string sResult;
-          if(System.Diagnostics.Debugger.IsAttached == true) {
-            // Unlike the other debug paths, this one sends the untransformed callID.
-            sResult = WriteDebugCommandFile("UnHoldCall", callID.ToString(), "", true);
+          if(useCommandFiles) {
+            sResult = WriteDebugCommandFile("UnHoldCall", tapi_callid.ToString(), "", true);
             functionReturnValue = SWUtil.isStrYes(sResult);
           } else {
             functionReturnValue=dalrivikApp.UnHoldCall(tapi_callid);
@@ -853,7 +864,7 @@ namespace PelreRel.Domain.Services
 
         tapi_callid = dalrivikSwitchedCallIdService.transformCallId(switchedCallIds, callID);
 
-        if (System.Diagnostics.Debugger.IsAttached == true)
+        if (useCommandFiles)
         {
           sResult = WriteDebugCommandFile("DropCall", tapi_callid.ToString(), "", true);
           hangupResult = SWUtil.isStrYes(sResult);
@@ -927,7 +938,7 @@ namespace PelreRel.Domain.Services
 
         tapi_callid = dalrivikSwitchedCallIdService.transformCallId(switchedCallIds, callID);
 
-        if(System.Diagnostics.Debugger.IsAttached == true) {
+        if(useCommandFiles) {
           sResult = WriteDebugCommandFile("HoldCall", tapi_callid.ToString(), "", true);
           holdResult = SWUtil.isStrYes(sResult);
         } else {
@@ -957,7 +968,7 @@ namespace PelreRel.Domain.Services
 
     /// <summary>
     /// With the COM object, the transfer is attempted only if CanSetupTransfer allows it. The
-    /// outcome is logged, and the returned value stays at its initial false.
+    /// outcome is logged and returned.
     /// </summary>
     public Boolean SetupTransfer(int callID, string destNumber)
     {
@@ -970,7 +981,7 @@ namespace PelreRel.Domain.Services
 
         tapi_callid = dalrivikSwitchedCallIdService.transformCallId(switchedCallIds, callID);
 
-        if (System.Diagnostics.Debugger.IsAttached == true)
+        if (useCommandFiles)
         {
           sResult = WriteDebugCommandFile("SetupTransfer", tapi_callid.ToString(), destNumber, true);
           transferResult = SWUtil.isStrYes(sResult);
@@ -987,6 +998,7 @@ namespace PelreRel.Domain.Services
         }
 
         log.Debug("Setting up transfer of call " + getCallIdForLog(callID, tapi_callid) + " to " + destNumber + " using DALRIVIK App returns " + transferResult);
+        functionReturnValue = transferResult;
       }
       catch (Exception e)
       {
@@ -1007,7 +1019,7 @@ namespace PelreRel.Domain.Services
 
         tapi_callid = dalrivikSwitchedCallIdService.transformCallId(switchedCallIds, callID);
 
-        if (System.Diagnostics.Debugger.IsAttached == true)
+        if (useCommandFiles)
         {
           sResult = WriteDebugCommandFile("CompleteTransfer", tapi_callid.ToString(), "", true);
           transferResult = SWUtil.isStrYes(sResult);
@@ -1018,6 +1030,7 @@ namespace PelreRel.Domain.Services
         }
 
         log.Debug("Complete transfer of call " + getCallIdForLog(callID, tapi_callid) + " using DALRIVIK App returns " + transferResult);
+        functionReturnValue = transferResult;
       }
       catch (Exception e)
       {
@@ -1028,8 +1041,8 @@ namespace PelreRel.Domain.Services
     }
 
     /// <summary>
-    /// Like SetupTransfer, the transfer is guarded by CanBlindTransfer and only the log shows its
-    /// outcome.
+    /// Like SetupTransfer, the transfer is guarded by CanBlindTransfer, and its outcome is logged and
+    /// returned.
     /// </summary>
     public Boolean BlindTransfer(int callID, string destNumber)
     {
@@ -1042,7 +1055,7 @@ namespace PelreRel.Domain.Services
 
         tapi_callid = dalrivikSwitchedCallIdService.transformCallId(switchedCallIds, callID);
 
-        if (System.Diagnostics.Debugger.IsAttached == true)
+        if (useCommandFiles)
         {
           sResult = WriteDebugCommandFile("BlindTransfer", tapi_callid.ToString(), destNumber, true);
           transferResult = SWUtil.isStrYes(sResult);
@@ -1058,6 +1071,7 @@ namespace PelreRel.Domain.Services
         }
 
         log.Debug("Blind transfer of call " + getCallIdForLog(callID, tapi_callid) + " to " + destNumber + " using DALRIVIK App returns " + transferResult);
+        functionReturnValue = transferResult;
       }
       catch (Exception e)
       {
@@ -1801,6 +1815,7 @@ namespace PelreRel.Domain.Services
         valsHaveChanged = valsHaveChanged || valsHaveChangedTmp;
 
         cutAtInbound = "";
+        addPrefixInbound = "";
       }
 
       if (!String.IsNullOrEmpty(cutAtInbound))

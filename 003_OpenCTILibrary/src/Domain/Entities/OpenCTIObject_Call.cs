@@ -141,9 +141,6 @@ namespace OpenCTILibrary.Domain.Entities
             log.Debug("CallDirection " + this.CallDirection.ToString());
         }
 
-        /// <summary>
-        /// The incoming, internal and unknown texts have no space before the call id.
-        /// </summary>
         public string SmallInfo()
         {
             String rtrn;
@@ -160,13 +157,13 @@ namespace OpenCTILibrary.Domain.Entities
                     rtrn = "outgoing call " + this.CallId + " to " + numbers;
                     break;
                 case OpenCTILibrary.Domain.Values.CallDirection.incomingCall:
-                    rtrn = "incoming call" + this.CallId + " from " + calleR;
+                    rtrn = "incoming call " + this.CallId + " from " + calleR;
                     break;
                 case OpenCTILibrary.Domain.Values.CallDirection.internalCall:
-                    rtrn = "internal call" + this.CallId + " " + numbers + "/" + calleR;
+                    rtrn = "internal call " + this.CallId + " " + numbers + "/" + calleR;
                     break;
                 default:
-                    rtrn = "unknown call" + this.CallId + " " + numbers + "/" + calleR;
+                    rtrn = "unknown call " + this.CallId + " " + numbers + "/" + calleR;
                     break;
             }
             return rtrn;
@@ -187,18 +184,17 @@ namespace OpenCTILibrary.Domain.Entities
                     sb.Append("outgoing call " + this.CallId + " to " + numbers);
                     break;
                 case OpenCTILibrary.Domain.Values.CallDirection.incomingCall:
-                    sb.Append("incoming call" + this.CallId + " from " + calleR);
+                    sb.Append("incoming call " + this.CallId + " from " + calleR);
                     break;
                 case OpenCTILibrary.Domain.Values.CallDirection.internalCall:
-                    sb.Append("internal call" + this.CallId + " " + numbers + "/" + calleR);
+                    sb.Append("internal call " + this.CallId + " " + numbers + "/" + calleR);
                     break;
                 default:
-                    sb.Append("unknown call" + this.CallId + " " + numbers + "/" + calleR);
+                    sb.Append("unknown call " + this.CallId + " " + numbers + "/" + calleR);
                     break;
             }
             if (!string.IsNullOrEmpty(this.WhoId)) sb.Append(" WhoId=" + this.WhoId);
-            // No leading space here, so WhatId runs straight into the text before it.
-            if (!string.IsNullOrEmpty(this.WhatId)) sb.Append("WhatId=" + this.WhatId);
+            if (!string.IsNullOrEmpty(this.WhatId)) sb.Append(" WhatId=" + this.WhatId);
             sb.Append(" IsOnTransfer=" + this.IsOnTransfer.ToString());
             sb.Append(" IsOnOneStepTransfer " + this.IsOnOneStepTransfer);
             if (!string.IsNullOrEmpty(this.TransferedTo)) sb.Append(" TransferedTo " + this.TransferedTo);
