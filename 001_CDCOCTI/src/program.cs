@@ -154,6 +154,16 @@ namespace CDCOCTI
 
                 PelreRel.CDCOCTI dalrivikOCSrv = new PelreRel.CDCOCTI(ConfigurationManager.AppSettings["SwitchURL"], OCTIURL ,OCTIUser, OCTIPassword, v, v2, daysToKeepCallFiles, proxyURL, proxyUser, proxyPW);
 
+                // The TAPI log check stays off while no log file is configured. Missing numbers
+                // keep LogCheck's own defaults.
+                dalrivikOCSrv.logcheck.setValues(ConfigurationManager.AppSettings["LogCheckFile"] ?? "",
+                    SWUtil.strToIntDef(ConfigurationManager.AppSettings["LogCheckTimeRangeInMins"], -1),
+                    SWUtil.strToIntDef(ConfigurationManager.AppSettings["LogCheckOccurrencesInTimeRange"], -1),
+                    SWUtil.strToIntDef(ConfigurationManager.AppSettings["LogCheckSecondsBetweenChecks"], 120),
+                    ConfigurationManager.AppSettings["LogCheckRegPath"] ?? "",
+                    ConfigurationManager.AppSettings["LogCheckRegKey"] ?? "",
+                    (ConfigurationManager.AppSettings["LogCheckPhrases"] ?? "").Split(';').ToList());
+
                 // Polls the stop flag every 2.5 seconds, so shutdown can lag by up to that long.
                 while (dalrivikOCSrv.doStopMe == false)
                 {
