@@ -109,6 +109,11 @@ namespace CDCOCTI.Tests
             File.Move(file + ".tmp", file);
             Assert.True(f.WaitForPerform(id, 20));
             Assert.Null(Connector.getActionByCallID("5555"));
+            f.AddCommand("perform=2&callId=" + id);
+            Assert.True(f.Phone.WaitFor("command HoldCall(5555, )"));
+            Assert.True(f.WaitForPerform(id, 40));
+            f.AddCommand("perform=3&callId=" + id);
+            Assert.True(f.Phone.WaitFor("command UnHoldCall(5555, )"));
             f.AddCommand("perform=4&callId=" + id);
             Assert.True(f.Phone.WaitFor("command DropCall(5555, )"));
             Assert.True(f.WaitForPerform(id, 50));

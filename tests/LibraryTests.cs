@@ -112,6 +112,7 @@ namespace CDCOCTI.Tests
             obj.Head.OCTISettings.Add("OCTIVersion", "1.0.0.0");
             var call = Call("1001", "+49 30 1234");
             call.WhoId = "003XYZ";
+            call.WhatId = "006ABC";
             call.IsOnTransfer = true;
             call.DialedNumber = new OpenCTIObject_Number { Number = "200", LocalNumber = "200", CountryCode = "49" };
             call.Params.Add("MirageCallId", "1001-49301234-agent");
@@ -126,6 +127,8 @@ namespace CDCOCTI.Tests
             Assert.Equal("49", back.Actions[0].Call.DialedNumber.CountryCode);
             Assert.Equal("1001-49301234-agent", back.Actions[0].Call.Params["MirageCallId"]);
             Assert.Equal(json, serializer.Serialize(back));
+            Assert.Equal("incoming call 1001 from +49 30 1234", back.Actions[0].Call.SmallInfo());
+            Assert.Contains("incoming call 1001 from +49 30 1234 WhoId=003XYZ WhatId=006ABC", back.Actions[0].Call.getLogStr(""));
         }
     }
 }
