@@ -104,7 +104,7 @@ namespace CDCOCTI.Tests
             int updates = f.Count("UpdateStatus");
             f.AddCommand("perform=7");
             Assert.True(TestEnv.WaitUntil(() => Connector.Settings != settings));
-            Assert.True(f.Count("UpdateStatus") > updates);
+            Assert.True(TestEnv.WaitUntil(() => f.Count("UpdateStatus") > updates));
 
             settings = Connector.Settings;
             Connector.nextPoll = long.MaxValue;
