@@ -44,6 +44,17 @@ namespace CDCOCTI.Tests
         }
 
         [Fact]
+        public void IntegerQueriesReadCountsAndIdentityKeys()
+        {
+            SWUtilDB.execQuery(cs, "CREATE TABLE city (id INTEGER PRIMARY KEY AUTOINCREMENT, name nvarchar(50))");
+            Assert.Equal(1, SWUtilDB.execInsertAndGetID(cs, "INSERT INTO city (name) VALUES ('Bremen')"));
+            Assert.Equal(2, SWUtilDB.execInsertAndGetID(cs, "INSERT INTO city (name) VALUES ('Kiel')"));
+            Assert.Equal(2, SWUtilDB.getIntegerByQuery(cs, "SELECT COUNT(*) AS n FROM city", "n", -1));
+            Assert.Equal(2, SWUtilDB.getIntegerByQuery(cs, "SELECT id FROM city WHERE name = 'Kiel'", "id", -1));
+            Assert.Equal(new List<int> { 1, 2 }, SWUtilDB.getIntegersByQuery(cs, "SELECT id FROM city ORDER BY id", "id", 0));
+        }
+
+        [Fact]
         public void ExistsChecksLookAtTheSchemaAndTheData()
         {
             SWUtilDB.execQuery(cs, "CREATE TABLE IF NOT EXISTS visit (id INTEGER PRIMARY KEY, person int, CONSTRAINT fk_visit_person FOREIGN KEY (person) REFERENCES person (id))");

@@ -555,6 +555,11 @@ namespace SqlServer
             {
                 object first = rows.Select(r => r[i]).FirstOrDefault(v => v != null);
                 kinds[i] = KindOf(first != null ? first.GetType() : reader.GetFieldType(i));
+                if (kinds[i] == Kind.BigInt && !string.Equals(reader.GetDataTypeName(i), "bigint", StringComparison.OrdinalIgnoreCase)
+                    && rows.All(r => r[i] == null || Convert.ToInt64(r[i]) == (int)Convert.ToInt64(r[i])))
+                {
+                    kinds[i] = Kind.Int;
+                }
                 scales[i] = (byte)rows.Select(r => r[i]).OfType<decimal>().Select(d => (decimal.GetBits(d)[3] >> 16) & 0xFF).DefaultIfEmpty(0).Max();
             }
             string table = null;
@@ -582,7 +587,7 @@ namespace SqlServer
             {
                 bool key = columns.ContainsKey(reader.GetName(i)) && columns[reader.GetName(i)];
                 o.Write(0);
-                o.Write((ushort)(0x01 | 0x08 | (key && kinds[i] == Kind.BigInt ? 0x10 : 0)));
+                o.Write((ushort)(0x01 | 0x08 | (key && (kinds[i] == Kind.Int || kinds[i] == Kind.BigInt) ? 0x10 : 0)));
                 switch (kinds[i])
                 {
                     case Kind.TinyInt: o.Write(new byte[] { 0x26, 1 }); break;
