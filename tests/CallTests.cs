@@ -2,8 +2,10 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using OpenCTILibrary.Domain.Aggregates;
 using OpenCTILibrary.Domain.Entities;
 using PelreRel.Domain.Aggregates;
+using PelreRel.Domain.Entities;
 using PelreRel.Domain.Services;
 using Xunit;
 using Connector = PelreRel.CDCOCTI;
@@ -71,7 +73,6 @@ namespace CDCOCTI.Tests
             Assert.True(f.WaitForPerform(id, 50));
             var call = Connector.getActionByCallID(id).Call;
             Ended.First(e => e.callId == id).callEnded = DateTime.Now.AddSeconds(-61);
-            f.Ring("301230002");
             Assert.True(TestEnv.WaitUntil(() => Connector.getActionByCallID(id) == null));
             Assert.True(call.Historicised);
         }
@@ -117,6 +118,10 @@ namespace CDCOCTI.Tests
             f.AddCommand("perform=4&callId=" + id);
             Assert.True(f.Phone.WaitFor("command DropCall(5555, )"));
             Assert.True(f.WaitForPerform(id, 50));
+
+            var anonymous = new OpenCTIObject_Action { Call = new OpenCTIObject_Call { CallId = "6001", CallDirection = 1, CallerNumber = new OpenCTIObject_Number { Number = "", LocalNumber = "" } } };
+            var other = new DALRIVIKCall { hTapiCall = 6002, JobMode = 1, ForeignTel = "anonymous" };
+            Assert.Null(f.Connector.dalrivikBaseService.dalrivikSwitchedCallIdService.checkForCallIdSwitch(other, new OpenCTIObject_Actions { anonymous }, new SwitchedCallIds()));
         }
 
         [Fact]

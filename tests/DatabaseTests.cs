@@ -107,6 +107,11 @@ namespace CDCOCTI.Tests
             var dbp = new SJDBProperty("MSSQL", cs.Replace(";User ID=sa;Password=pw", ""));
             Assert.True(dbp.open("sa", "pw"));
             Assert.Equal(cs, dbp.ConnectionString);
+            var quoted = new SJDBProperty("MSSQL", cs.Replace(";User ID=sa;Password=pw", ""));
+            Assert.True(quoted.open("sa", "pw;Initial Catalog=other"));
+            var parsed = new SqlConnectionStringBuilder(quoted.ConnectionString);
+            Assert.Equal("pw;Initial Catalog=other", parsed.Password);
+            Assert.Equal("pelte", parsed.InitialCatalog);
             int id = Insert("Dora", "44");
             Assert.True(dbp.existsRecord("SELECT id FROM person WHERE name = 'Dora'"));
             Assert.Equal(44, dbp.getInt("SELECT n FROM person WHERE id = " + id, "n"));
@@ -122,12 +127,27 @@ namespace CDCOCTI.Tests
             Assert.True(dbp.execQuery("UPDATE person SET n = 46 WHERE id = " + id));
             Assert.True(dbp.rollback());
             Assert.Equal(45, dbp.getInt("SELECT n FROM person WHERE id = " + id, "n"));
+            Assert.True(dbp.startTransaction());
+            Assert.True(dbp.execQuery("UPDATE person SET n = 47 WHERE id = " + id));
+            dbp.getConnectionOfTransaction().Close();
+            Assert.False(dbp.commit());
+            Assert.True(dbp.startTransaction());
+            dbp.getConnectionOfTransaction().Close();
+            Assert.False(dbp.rollback());
+            Assert.Equal(45, dbp.getInt("SELECT n FROM person WHERE id = " + id, "n"));
+            dbp.ConnectionString = "Data Source=127.0.0.1," + TestEnv.FreePort() + ";User ID=sa;Password=pw;Connect Timeout=1";
+            Assert.False(dbp.startTransaction());
+            dbp.ConnectionString = cs;
+            Assert.True(dbp.startTransaction());
+            Assert.True(dbp.commit());
 
             string file = Path.Combine(TestEnv.Home, "blob.bin");
             File.WriteAllBytes(file, new byte[] { 0, 1, 254, 255, 10, 13 });
             Assert.True(dbp.storeFileInBLOB("SELECT id, name, data FROM person WHERE id = " + id, "data", file));
             Assert.True(dbp.getBLOBinFile("SELECT data FROM person WHERE id = " + id, "data", file + ".copy"));
             Assert.Equal(File.ReadAllBytes(file), File.ReadAllBytes(file + ".copy"));
+            Assert.False(dbp.storeFileInBLOB("SELECT id, name, data FROM person WHERE id = " + id, "data", file + ".missing"));
+            Assert.False(File.Exists(file + ".missing"));
 
             var taken = new List<SJQuery>();
             for (int i = 0; i < 21; i++)
@@ -135,6 +155,7 @@ namespace CDCOCTI.Tests
                 taken.Add(dbp.SJQuery);
             }
             Assert.Equal(20, taken[20].Index);
+            Assert.NotSame(taken[20], dbp.SJQuery);
             taken[3].setFree();
             Assert.Same(taken[3], dbp.SJQuery);
         }
@@ -177,6 +198,14 @@ namespace CDCOCTI.Tests
             copy.deleteMe();
             Assert.True(copy.storeInRecord(dbp));
             Assert.False(dbp.existsRecord("SELECT id FROM person WHERE id = " + id));
+
+            var nowhere = new SWDataFieldDefs("nowhere");
+            nowhere.addField("name", PelteLinConstants.VARCHAR, PelteLinConstants.FT_DATABASE);
+            var lost = new PelteLinObject();
+            lost.initObject(new PelteLinObjects(nowhere));
+            lost.Fields.setStringField("name", "Flora");
+            Assert.False(lost.storeInRecord(dbp));
+            Assert.True(lost.isChanged());
         }
     }
 }

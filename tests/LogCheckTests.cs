@@ -28,6 +28,9 @@ namespace CDCOCTI.Tests
             string log = TapiLog("2026-12-14 10:00:01 line ok", "2026-12-14 10:00:02 TAPI lineOpen failed", "2026-12-14 10:00:03 line ok");
             var check = new LogCheck();
             check.setValues(log, 60, 2, 15, RegPath, "Once", new List<string> { "lineOpen failed" });
+            var newest = new LogCheck();
+            newest.setValues(TapiLog("2026-12-14 10:00:04 TAPI lineOpen failed"), 60, 2, 15, RegPath, "Newest", new List<string> { "lineOpen failed" });
+            Assert.True(newest.checkIfAppHasToRestart());
             Assert.True(check.checkIfAppHasToRestart());
             string stored = (string)Registry.CurrentUser.OpenSubKey(RegPath).GetValue("ONCE");
             Assert.True((DateTime.Now - SWUtil.getDateTimeFromISOString(stored)).TotalMinutes < 1);
@@ -36,6 +39,8 @@ namespace CDCOCTI.Tests
             Thread.Sleep(15100);
             Assert.False(check.checkIfAppHasToRestart());
             Assert.True(check.LogHasBeenAnalyzed);
+            Assert.False(newest.checkIfAppHasToRestart());
+            Assert.True(newest.LogHasBeenAnalyzed);
         }
 
         [Fact]

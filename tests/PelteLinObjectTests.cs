@@ -69,17 +69,23 @@ namespace CDCOCTI.Tests
             rows.SortAscending = false;
             rows.Sort();
             Assert.Equal("c", rows[0].getFieldValString("name", ""));
+
+            var close = Rows();
+            close.Sortfield = "score";
+            Assert.True(Row(close, "p", "0.0001").CompareTo(Row(close, "q", "0.0002")) < 0);
+            Assert.True(Row(close, "r", "3000000").CompareTo(Row(close, "s", "-3000000")) > 0);
         }
 
         [Fact]
         public void JsonRoundTripsTheValues()
         {
             var rows = Rows();
-            var row = Row(rows, "Anna", "2.75");
+            var row = Row(rows, "Anna \"A\", B: C\\D", "2.75");
             var copy = new PelteLinObject();
             copy.initObject(rows);
             copy.fromJSON(row.toJSON());
             Assert.Equal(row.toJSON(), copy.toJSON());
+            Assert.Equal("Anna \"A\", B: C\\D", copy.getFieldValString("name", ""));
             Assert.Equal(new DateTime(1990, 2, 3), copy.getFieldValDate("born", DateTime.MinValue));
             Assert.Equal(2.75, copy.getFieldValDouble("score", 0));
         }

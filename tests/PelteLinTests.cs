@@ -1,4 +1,6 @@
 using System;
+using System.Globalization;
+using System.Threading;
 using System.Xml;
 using PelteLin.NET;
 using PelreRel.Domain.Entities;
@@ -12,6 +14,7 @@ namespace CDCOCTI.Tests
         public void PelteLin64EncodesAndPadsLongIntegers()
         {
             Assert.Equal("Hé!~", PelteLin64.decode64(PelteLin64.encode64("Hé!~")));
+            Assert.Equal("?", PelteLin64.decode64(PelteLin64.encode64("€")));
             Assert.Equal("I0", PelteLin64.encode64(new byte[] { 0x48 }));
             Assert.Equal("001A", PelteLin64.getLongIntAsBase64(74, 4));
             Assert.Equal(74, PelteLin64.getBase64AsLongInt("001A"));
@@ -29,6 +32,17 @@ namespace CDCOCTI.Tests
             Assert.Equal("'2002-03-18'", dbp.getSQLDate(dt));
             Assert.Equal("convert(datetime, '2002-03-18', 102)", SWUtilDB.asSQLDateinQuery("2002-03-18T18:05:50"));
             Assert.Equal("NULL", SWUtilDB.asSQLDateinQuery("18.03.2002"));
+            Assert.Equal("'ab'''", SWUtilDB.asSQLString("ab'c", 3));
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                Assert.Equal("1.5", dbp.getSQLFloat(1.5f));
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
         }
 
         [Fact]

@@ -29,6 +29,9 @@ namespace CDCOCTI.Tests
                 Assert.Equal(f.BaseUrl + "Moved/OpenCTI.asmx/", Connector.WebServiceURL);
                 Assert.Equal(Connector.WebServiceURL, TestEnv.UserValue("OCTIURL"));
                 Assert.Equal(Connector.WebServiceURL, TestEnv.UserValue("OCTIURL", true));
+                Registry.CurrentUser.OpenSubKey(TestEnv.Profile, true).DeleteValue("OCTIURL");
+                Assert.Equal("https://octi.example/OpenCTIWebService77/OpenCTI.asmx/", new DALRIVIKBaseService("77", null, null, null).OCTIURL);
+                Registry.SetValue(@"HKEY_CURRENT_USER\" + TestEnv.Profile, "OCTIURL", Connector.WebServiceURL);
 
                 new Connector(f.SwitchUrl, f.Url, "nobody", "pw", "1.0.0.0", "10", 1, "", "", "");
                 Assert.Equal(f.Url, Connector.WebServiceURL);

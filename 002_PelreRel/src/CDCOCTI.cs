@@ -253,10 +253,10 @@ namespace PelreRel
             {
                 pollcalls = dalrivikBaseService.PollDALRIVIKCallsXML();
 
-                // When calls changed and out-timed ended calls were removed, this tick skips
-                // reading commands and goes straight to the status update. The next tick reads
-                // commands, because nextPoll is still due.
-                if (pollcalls && endedCalls.removeOuttimed())
+                // Out-timed ended calls are removed on every tick. When some were removed and no
+                // calls changed, this tick skips reading commands and goes straight to the status
+                // update; the next tick reads commands once nextPoll is due.
+                if (endedCalls.removeOuttimed() && !pollcalls)
                 { // to make sure to inform about outtimed ended calls
                     pollcalls = true;
                 }
@@ -369,6 +369,7 @@ namespace PelreRel
                 if (regkey != null)
                 {
                     regkey.SetValue("RestartDALRIVIK", "1");
+                    regkey.Close();
                     log.Debug("Set DALRIVIK to restart.");
                 }
                 else

@@ -47,6 +47,12 @@ namespace PelteLin.NET
             for (int loop = 0; loop < data.Length; ++loop)
             {
                 actualCode = data[loop];
+                if (actualCode > 255)
+                {
+                    // no 8-bit code (decode64 gives codes 0 to 255): a question mark, as the
+                    // Latin-1 encoding writes it
+                    actualCode = '?';
+                }
                 bitRest = bitRest * 256 + actualCode;
                 numBits += 8;
                 while (numBits >= 6)

@@ -1,6 +1,9 @@
 namespace PelteLin.NET {
     using System;
+    using System.Collections.Generic;
     using System.Data.SqlClient;
+    using System.Web;
+    using System.Web.Script.Serialization;
     using log4net;
 
     /**
@@ -196,7 +199,6 @@ namespace PelteLin.NET {
                         sqcUpdate.SQL = sIdentInsert;
                         if (iResult == 0) {
                             sqcUpdate.execSQL();
-                            collection.addIns();
                         } else if (iResult == 1) {
                             sqcUpdate.open();
                             sqcUpdate.ResultSet.Read();
@@ -206,8 +208,8 @@ namespace PelteLin.NET {
                             if (sqcUpdate.ResultSet.IsDBNull(0)) {
                                 log.Warn("identity value is null!");
                             }
-                            int iID = Convert.ToInt32(sqcUpdate.ResultSet["id"]);
                             if (!sqcUpdate.ResultSet.IsDBNull(0)) {
+                                int iID = Convert.ToInt32(sqcUpdate.ResultSet["id"]);
                                 fFields.valueToIDField(iID);
                             } else {
                                 log.Warn("identity value is null!");
@@ -244,7 +246,6 @@ namespace PelteLin.NET {
                         if (!sSQLUpd.Equals("")) {
                             sqcUpdate.SQL = sSQLUpd;
                             sqcUpdate.execSQL();
-                            collection.addUpd();
                             fState = OS_NOTCHANGED;
                             fChanged = false;
                             fInfo = OI_UPDATED;
@@ -266,7 +267,6 @@ namespace PelteLin.NET {
                     sqcUpdate.SQL = "DELETE FROM " + collection.FieldDefs.Tablename + " WHERE " + fFields.getPKString(dbp);
                     try {
                         sqcUpdate.execSQL();
-                        collection.addDel();
                         fState = OS_DELETED;
                         fInfo = OI_DELETED;
                         fChanged = false;
@@ -281,7 +281,10 @@ namespace PelteLin.NET {
                     }
                 }
             } // end if hReady
-            setOrgData();
+            if (bResult) {
+                // a failed store keeps its changes for the next one
+                setOrgData();
+            }
             if (sqcUpdate != null) {
                 sqcUpdate.setFree();
             }
@@ -376,13 +379,13 @@ namespace PelteLin.NET {
                         case DB_BOOL:
                         case DB_TINYINT:
                         case DB_BIGINT:
-                            iRes = sField.AsInteger - oItem1.getFieldByName(collection.Sortfield).AsInteger;
+                            iRes = sField.AsInteger.CompareTo(oItem1.getFieldByName(collection.Sortfield).AsInteger);
                             break;
                         case DB_SINGLE:
                         case DB_DOUBLE:
                         case DB_NUMERIC:
-                            double dDoub = (sField.AsDouble - oItem1.getFieldByName(collection.Sortfield).AsDouble) * 1000;
-                            iRes = (int)dDoub;
+                            double dDoub = sField.AsDouble;
+                            iRes = dDoub.CompareTo(oItem1.getFieldByName(collection.Sortfield).AsDouble);
                             break;
                         case DB_CHAR:
                         case DB_VARCHAR:
@@ -410,15 +413,19 @@ namespace PelteLin.NET {
         public virtual string toJSON() {
             string sJSON = string.Empty;
             foreach (SWDataField sField in fFields) {
-                sJSON = sJSON + (string.IsNullOrEmpty(sJSON) ? string.Empty : ",") + "\"" + sField.FieldnameFromDef + "\":\"" + sField.AsString + "\"";
+                sJSON = sJSON + (string.IsNullOrEmpty(sJSON) ? string.Empty : ",") + "\"" + sField.FieldnameFromDef + "\":\"" + HttpUtility.JavaScriptStringEncode(sField.AsString) + "\"";
             }
             return "{" + sJSON + "}";
         }
 
         public virtual void fromJSON(string json) {
-            string[] aPairs = json.Substring(1, json.Length - 2).Replace("\"", "").Split(new[] { "," }, StringSplitOptions.RemoveEmptyEntries);
-            foreach (string sPair in aPairs) {
-                string[] aFldVal = new[] { sPair.Substring(0, sPair.IndexOf(":")), sPair.Substring(sPair.IndexOf(":") + 1) };
+            Dictionary<string, object> aPairs = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(json);
+            foreach (KeyValuePair<string, object> sPair in aPairs) {
+                string[] aFldVal = new[] { sPair.Key, Convert.ToString(sPair.Value, System.Globalization.CultureInfo.InvariantCulture) };
+                if (getFieldByName(aFldVal[0]) == null) {
+                    // not a field of this table
+                    continue;
+                }
                 if (getFieldByName(aFldVal[0]).DatatypeFromDef == DB_DATE && string.IsNullOrEmpty(aFldVal[1])) {
                     continue;
                 }

@@ -1,8 +1,11 @@
 using System;
 using System.Diagnostics;
 using System.Data;
+using System.Data.Common;
 using System.Data.SqlClient;
+using System.Globalization;
 using System.IO;
+using System.Text;
 
 using log4net;
 
@@ -177,7 +180,10 @@ namespace PelteLin.NET {
                     {
                         sConnectionString += ";";
                     }
-                    sConnectionString = sConnectionString + "User ID=" + theUser;
+                    // the value is quoted where it holds a separator, so it stays one setting
+                    StringBuilder sbUser = new StringBuilder(sConnectionString);
+                    DbConnectionStringBuilder.AppendKeyValuePair(sbUser, "User ID", theUser);
+                    sConnectionString = sbUser.ToString();
                 }
                 else
                 {
@@ -192,7 +198,9 @@ namespace PelteLin.NET {
                     {
                         sConnectionString += ";";
                     }
-                    sConnectionString = sConnectionString + "Password=" + thePassword;
+                    StringBuilder sbPassword = new StringBuilder(sConnectionString);
+                    DbConnectionStringBuilder.AppendKeyValuePair(sbPassword, "Password", thePassword);
+                    sConnectionString = sbPassword.ToString();
                 }
                 else
                 {
@@ -318,7 +326,7 @@ namespace PelteLin.NET {
 		/// </returns>
 		public virtual System.String getSQLFloat(float f)
 		{
-			System.String sRetval = f.ToString();
+			System.String sRetval = f.ToString(CultureInfo.InvariantCulture);
 			
 			if (log.IsDebugEnabled)
     		{
@@ -619,8 +627,17 @@ namespace PelteLin.NET {
             else
             {
                 qryTA = this.SJQuery;
-                qryTA.startTA();
-                inTransactionMode = true;
+                try
+                {
+                    qryTA.startTA();
+                    inTransactionMode = true;
+                }
+                catch (System.Exception)
+                {
+                    // startTA has logged it: no transaction, the query goes back to the pool
+                    qryTA.setFree();
+                    ret = false;
+                }
             }
             return ret;
         }
@@ -684,6 +701,9 @@ namespace PelteLin.NET {
             catch (System.Exception e)
             {
                 log.Error("Error at commiting transaction.", e);
+                // the transaction is over: its connection is closed and its query freed
+                inTransactionMode = false;
+                qryTA.setFree();
                 ret = false;
             }
             return ret;
@@ -714,6 +734,8 @@ namespace PelteLin.NET {
             catch (System.Exception e)
             {
                 log.Error("Error at Rollback of transaction.", e);
+                inTransactionMode = false;
+                qryTA.setFree();
                 ret = false;
             }
             return ret;
@@ -748,9 +770,10 @@ namespace PelteLin.NET {
 
                     int ArraySize = new int();
                     ArraySize = MyData.Length;
-                    FileStream fs = new FileStream(targetfile, FileMode.Create, FileAccess.Write);
-                    fs.Write(MyData, 0, ArraySize);
-                    fs.Close();
+                    using (FileStream fs = new FileStream(targetfile, FileMode.Create, FileAccess.Write))
+                    {
+                        fs.Write(MyData, 0, ArraySize);
+                    }
                     ret = true;
                 }
                 else
@@ -795,7 +818,7 @@ namespace PelteLin.NET {
                 DataSet myDS = new DataSet("MyBLOBs");
                 myDA.MissingSchemaAction = System.Data.MissingSchemaAction.AddWithKey;
 
-                FileStream fs = new FileStream(srcfile, FileMode.OpenOrCreate, FileAccess.Read);
+                FileStream fs = new FileStream(srcfile, FileMode.Open, FileAccess.Read);
                 Byte[] MyData = new Byte[fs.Length];
                 fs.Read(MyData, 0, Convert.ToInt32(fs.Length));
                 fs.Close();

@@ -50,6 +50,7 @@ namespace PelteLin.NET {
                         {
                             log.Info("    create a new SJQuery (" + (Count + 1) +")...");
                             qry = new SJQuery( dbp, Count);  // der Index bezieht sich auf die einmal angelegten elemente
+                            qry.State = SJQuery.INUSE;
                             this.Add(qry);
                             lastqry = Count - 1;
                         }

@@ -85,6 +85,7 @@ namespace PelteLin.NET {
             catch (Exception ex)
             {
                 log.Error("Error creating a SJQuery", ex);
+                throw;
             }
         }
         virtual public void setFree()
@@ -153,6 +154,7 @@ namespace PelteLin.NET {
             catch (System.Exception e)
             {
                 log.Error("Error at starting transaction.", e);
+                throw;
             }
         }
 
@@ -171,6 +173,7 @@ namespace PelteLin.NET {
             catch (System.Exception e)
             {
                 log.Error("Error at commiting transaction.", e);
+                throw;
             }
         }
 
@@ -189,6 +192,7 @@ namespace PelteLin.NET {
             catch (System.Exception e)
             {
                 log.Error("Error at transaction Rollback.", e);
+                throw;
             }
         }
 

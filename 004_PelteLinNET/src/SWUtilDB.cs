@@ -82,12 +82,12 @@ namespace PelteLin.NET
         //**********************************************************************************
         {
             // The caller owns cmd and its connection, which must already be open. The reader is
-            // closed only on the success path, so after an exception the connection may still hold
-            // an open reader.
+            // closed on the error path too, so the connection is free for the caller's next command.
             String stringresult = defValue;
+            SqlDataReader reader = null;
             try
             {
-                SqlDataReader reader = cmd.ExecuteReader();
+                reader = cmd.ExecuteReader();
                 if (reader.HasRows)
                 {
                     if (reader.Read())
@@ -111,6 +111,7 @@ namespace PelteLin.NET
             }
             catch (Exception e)
             {
+                if (reader != null) reader.Close();
                 log.Error("Error getting string value", e);
             }
             return stringresult;
@@ -165,9 +166,10 @@ namespace PelteLin.NET
             // The caller owns cmd and its already open connection. If HasRows is false, nothing
             // reassigns the result, so defValue comes back unchanged.
             int intresult = defValue;
+            SqlDataReader reader = null;
             try
             {
-                SqlDataReader reader = cmd.ExecuteReader();
+                reader = cmd.ExecuteReader();
                 if (reader.HasRows)
                 {
                     if (reader.Read())
@@ -183,6 +185,7 @@ namespace PelteLin.NET
             }
             catch (Exception e)
             {
+                if (reader != null) reader.Close();
                 log.Error("Error getting integer value", e);
             }
             return intresult;
@@ -415,12 +418,13 @@ namespace PelteLin.NET
         {
             String r;
 
-            // Truncation happens after escaping, so len counts the doubled quotes. For "ab'c" with
-            // len 3, the escaped "ab''c" is cut to "ab'", which leaves a lone quote at the end.
-            r = s.Replace("'", "''");
+            // The value is cut to len characters before its quotes are doubled, so the literal
+            // always ends closed. For "ab'c" with len 3, "ab'" becomes 'ab'''.
+            r = s;
             if (r.Length > len) {
                 r = r.Substring(0, len);
             };
+            r = r.Replace("'", "''");
 
             return "'" + r + "'";
         }
@@ -532,11 +536,12 @@ namespace PelteLin.NET
         //**********************************************************************************
         {
             bool retVal = false;
+            SqlDataReader reader = null;
             try
             {
                 // The caller owns cmd and its open connection. This uses whatever CommandText cmd
                 // already holds.
-                SqlDataReader reader = cmd.ExecuteReader();
+                reader = cmd.ExecuteReader();
                 if (reader.HasRows)
                 {
                     retVal = reader.Read();
@@ -545,6 +550,7 @@ namespace PelteLin.NET
             }
             catch (Exception e)
             {
+                if (reader != null) reader.Close();
                 log.Error("existsRecord failed", e);
                 log.Error("Failed query is " + cmd.CommandText);
                 retVal = false;

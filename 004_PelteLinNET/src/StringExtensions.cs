@@ -65,10 +65,12 @@ namespace PelteLin.NET
             else
             {
                 //Create a new instance of the MD5CryptoServiceProvider object.
-                System.Security.Cryptography.MD5 md5Hasher = new System.Security.Cryptography.MD5CryptoServiceProvider();
-
-                //Convert the input string to a byte array and compute the hash.
-                byte[] data = md5Hasher.ComputeHash(System.Text.Encoding.Default.GetBytes(value));
+                byte[] data;
+                using (System.Security.Cryptography.MD5 md5Hasher = new System.Security.Cryptography.MD5CryptoServiceProvider())
+                {
+                    //Convert the input string to a byte array and compute the hash.
+                    data = md5Hasher.ComputeHash(System.Text.Encoding.Default.GetBytes(value));
+                }
 
                 //Return the hexadecimal string.
                 return System.BitConverter.ToString(data);

@@ -279,14 +279,15 @@ namespace PelreRel.Impl
         {
             bool res = false;
             LogHasBeenAnalyzed = true;
+            string tempFilePath = "";
             try
             {
                 string newLastLogLine = "";
                 // The log is copied to a temp file and read from the copy, so the writing
-                // application keeps its handle. GetTempFileName already creates the file, so
-                // File.Exists below is true even when every copy attempt failed, and an empty or
-                // stale copy is then analyzed.
-                string tempFilePath = Path.GetTempFileName();
+                // application keeps its handle. GetTempFileName already creates the file, so only
+                // a copy that succeeded is analyzed.
+                tempFilePath = Path.GetTempFileName();
+                bool copied = false;
                 int maxTry = 0;
                 // The condition allows up to four copy attempts, with 200 ms between them.
                 while (maxTry <= 3)
@@ -295,6 +296,7 @@ namespace PelreRel.Impl
                     try
                     {
                         File.Copy(pathOfLogfile, tempFilePath, true);
+                        copied = true;
                         break;
                     }
                     catch (Exception ex)
@@ -304,7 +306,7 @@ namespace PelreRel.Impl
                     System.Threading.Thread.Sleep(200);
                 }
 
-                if (File.Exists(tempFilePath))
+                if (copied)
                 {
                     ProcessedLines = 0;
                     foreach (var line in readFile(tempFilePath))
@@ -320,7 +322,7 @@ namespace PelreRel.Impl
                         // recorded newest line (case-insensitive string compare) marks where the
                         // previous check stopped. This only works while the text from the start of
                         // each line orders lines by time.
-                        if (!string.IsNullOrEmpty(lastLogLine) && (isAValidLogLine(line) && (String.Compare(line, lastLogLine, true) < 0)))
+                        if (!string.IsNullOrEmpty(lastLogLine) && (isAValidLogLine(line) && (String.Compare(line, lastLogLine, true) <= 0)))
                         {
                             log.Debug(string.Format("Break the analyzing for Log line '{0}' has been already checked.", lastLogLine));
                             break;
@@ -358,12 +360,18 @@ namespace PelreRel.Impl
                 {
                     log.Error(string.Format("A copy of the log to analyze could not be made!"));
                     ErrorCode = LOGCHECK_LOGFILE_COULD_NOT_BE_PREPARED;
+                    File.Delete(tempFilePath);
                 }
 
             }
             catch (Exception ex)
             {
                 log.Error(string.Format("Error checking back in Logfile"), ex);
+                ErrorCode = LOGCHECK_FAILED;
+                if (File.Exists(tempFilePath))
+                {
+                    File.Delete(tempFilePath);
+                }
             }
             return res;
         }
@@ -419,6 +427,10 @@ namespace PelreRel.Impl
                     log.Error(string.Format("Error reading {0} from Registry path {1}", keyName, subKey), ex);
                     return null;
                 }
+                finally
+                {
+                    sk1.Close();
+                }
             }
         }
 
@@ -439,6 +451,7 @@ namespace PelreRel.Impl
                 // key configured.
                 RegistryKey sk1 = rk.CreateSubKey(subKey);
                 sk1.SetValue(keyName.ToUpper(), theValue);
+                sk1.Close();
 
                 return true;
             }
@@ -472,7 +485,7 @@ namespace PelreRel.Impl
                 // business logic will take us to the last line of the input file.
                 for (; -filepathLength < fs.Length; filepathLength--)
                 {
-                    fs.Seek(filepathLength, SeekOrigin.End);
+                    fs.Seek(filepathLength - 1, SeekOrigin.End);
                     i = fs.ReadByte();
 
                     // Moved business login into if block as Environment.NewLine is 2 chars in length.

@@ -21,9 +21,9 @@ namespace OpenCTILibrary.Impl
 
         public override IEnumerable<Type> SupportedTypes
         {
-            // OpenCTISettings is listed here but has no case in Deserialize, so reading it back
-            // gives null.
-            get { return new List<Type>(new Type[] { typeof(OpenCTIObject), typeof(OpenCTIObject_Action), typeof(OpenCTIObject_Call), typeof(OpenCTIObject_Head), typeof(OpenCTIObject_Number), typeof(OpenCTISetting), typeof(OpenCTISettings) }); }
+            // OpenCTISettings is a list, which the serializer writes as a JSON array of
+            // OpenCTISetting (WSCom reads the settings as a List<OpenCTISetting>).
+            get { return new List<Type>(new Type[] { typeof(OpenCTIObject), typeof(OpenCTIObject_Action), typeof(OpenCTIObject_Call), typeof(OpenCTIObject_Head), typeof(OpenCTIObject_Number), typeof(OpenCTISetting) }); }
         }
 
         #endregion

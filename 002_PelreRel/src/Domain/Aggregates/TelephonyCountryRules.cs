@@ -100,8 +100,10 @@ namespace PelreRel.Domain.Aggregates
                             this.Add(ctry);
                         }
                     }
+                    regCountry.Close();
                     reval = true;
                 }
+                regLocalMax64.Close();
             }
             catch(Exception e)
             {

@@ -56,14 +56,14 @@ namespace PelreRel.Domain.Services
 
     /// <summary>
     /// CleanPollingArea runs before the fields are set. It reads DALRIVIKCallFile, so the registry
-    /// settings load during construction.
+    /// settings load during construction, after the default URL has taken the given version.
     /// </summary>
     public DALRIVIKBaseService(string octiwsversion, EndedCalls ecs, DialedNumbers dns, SwitchedCallIds swcids)
     {
-      CleanPollingArea();
       // The given version is inserted into the default URL. The field is static, so the last
       // service constructed sets it for all instances.
       defaultWSURL = "https://octi.example/OpenCTIWebService" + octiwsversion.Trim() + "/OpenCTI.asmx/";
+      CleanPollingArea();
 
       this.endedCalls = ecs;
       this.dialedNumbers = dns;
@@ -551,6 +551,8 @@ namespace PelreRel.Domain.Services
           {
             log.Debug("OCTI subfolder already exists.");
           }
+          if (octiRegKey != null) octiRegKey.Close();
+          dalrivikRegKey.Close();
         }
         else
         {
@@ -637,7 +639,7 @@ namespace PelreRel.Domain.Services
     /// </summary>
     public static bool IsCountryCodeValid(String countryCode)
     {
-      if (countryCode == cachedCountryCode)
+      if (countryCode == cachedCountryCode && cachedCountryRule != null)
       {
         log.Debug("Using cached rule for country " + countryCode);
         return true;
@@ -1493,9 +1495,8 @@ namespace PelreRel.Domain.Services
       catch (Exception e)
       {
         log.Error("Syncing Settings with DALRIVIK Registry failed", e);
+        functionReturnValue = false;
       }
-      // An exception is only logged, so a failure that happens after some writes can still return
-      // true.
       return functionReturnValue;
     }
 
@@ -1526,6 +1527,7 @@ namespace PelreRel.Domain.Services
               {
                 log.Debug("Changing registry value " + regKeyName + " from '" + currValue + "' to '" + newValue + "' via OCTI area");
                 octiRegKey.SetValue(regKeyName, newValue);
+                octiRegKey.Close();
               }
               else
               {
@@ -1956,6 +1958,7 @@ namespace PelreRel.Domain.Services
                 {
                   statsStissDefaultValue = true;
                 }
+                regKeyLM.Close();
               }
               else
               {
@@ -1979,6 +1982,7 @@ namespace PelreRel.Domain.Services
                 {
                   log.Debug("Changing registry value " + regKeyName + " from '" + value + "' to '" + newValue + "' via OCTI area");
                   octiRegKey.SetValue(regKeyName, newValue);
+                  octiRegKey.Close();
                 }
                 else
                 {
@@ -1994,6 +1998,7 @@ namespace PelreRel.Domain.Services
               // value does not request a restart.
               valueHasChanged = (value != newValue);
             }
+            regKey.Close();
 
             functionReturnValue = true;
           }

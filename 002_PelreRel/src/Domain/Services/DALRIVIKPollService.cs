@@ -70,6 +70,7 @@ namespace PelreRel.Domain.Services
                         if (nodeDALRIVIK != null)
                         {
                             int cnr = 0;
+                            callList.Clear();
 
                             //den Knoten DALRIVIK durchgehen
                             foreach (XmlNode subnode in nodeDALRIVIK.ChildNodes)
@@ -86,14 +87,15 @@ namespace PelreRel.Domain.Services
                                     if (actDALRIVIKCall.readFromXMLNode(subnode))
                                     {
                                         // Each parsed call is added to this instance's list, which
-                                        // is never cleared, so it grows with every file polled.
+                                        // holds the calls of the last file polled.
                                         callList.Add(actDALRIVIKCall);
                                         actDALRIVIKCall.logCall();
 
                                         //Call Syncen
-                                        SyncIncomingCall(actDALRIVIKCall, CDCOCTI.OpenCTIObject.Actions, endedCalls, dalrivikSwitchedCallIdService, switchedCallIds);
-                                        
-                                        res = true;
+                                        if (SyncIncomingCall(actDALRIVIKCall, CDCOCTI.OpenCTIObject.Actions, endedCalls, dalrivikSwitchedCallIdService, switchedCallIds))
+                                        {
+                                            res = true;
+                                        }
                                     }
                                     else
                                     {

@@ -119,8 +119,10 @@ namespace PelreRel.Domain.Services
                         }
                         if (go)
                         {
-                            if (onlyDigits(tapi_no) == onlyDigits(sf_no.Number) ||
-                                onlyDigits(tapi_no) == onlyDigits(sf_no.LocalNumber))
+                            // a number without digits matches nothing here
+                            if (onlyDigits(tapi_no) != "" &&
+                                (onlyDigits(tapi_no) == onlyDigits(sf_no.Number) ||
+                                onlyDigits(tapi_no) == onlyDigits(sf_no.LocalNumber)))
                             {
                                 res = true;
                                 go = false;
@@ -128,8 +130,9 @@ namespace PelreRel.Domain.Services
                         }
                         if (go)
                         {
-                            if (withoutLeadingZeroes(tapi_no) == withoutLeadingZeroes(sf_no.Number) ||
-                                withoutLeadingZeroes(tapi_no) == withoutLeadingZeroes(sf_no.LocalNumber))
+                            if (withoutLeadingZeroes(tapi_no) != "" &&
+                                (withoutLeadingZeroes(tapi_no) == withoutLeadingZeroes(sf_no.Number) ||
+                                withoutLeadingZeroes(tapi_no) == withoutLeadingZeroes(sf_no.LocalNumber)))
                             {
                                 res = true;
                                 go = false;
