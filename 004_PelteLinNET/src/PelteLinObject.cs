@@ -2,6 +2,7 @@ namespace PelteLin.NET {
     using System;
     using System.Collections.Generic;
     using System.Data.SqlClient;
+    using System.Globalization;
     using System.Web;
     using System.Web.Script.Serialization;
     using log4net;
@@ -384,8 +385,7 @@ namespace PelteLin.NET {
                         case DB_SINGLE:
                         case DB_DOUBLE:
                         case DB_NUMERIC:
-                            double dDoub = sField.AsDouble;
-                            iRes = dDoub.CompareTo(oItem1.getFieldByName(collection.Sortfield).AsDouble);
+                            iRes = sField.AsDouble.CompareTo(oItem1.getFieldByName(collection.Sortfield).AsDouble);
                             break;
                         case DB_CHAR:
                         case DB_VARCHAR:
@@ -421,7 +421,7 @@ namespace PelteLin.NET {
         public virtual void fromJSON(string json) {
             Dictionary<string, object> aPairs = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(json);
             foreach (KeyValuePair<string, object> sPair in aPairs) {
-                string[] aFldVal = new[] { sPair.Key, Convert.ToString(sPair.Value, System.Globalization.CultureInfo.InvariantCulture) };
+                string[] aFldVal = new[] { sPair.Key, Convert.ToString(sPair.Value, CultureInfo.InvariantCulture) };
                 if (getFieldByName(aFldVal[0]) == null) {
                     // not a field of this table
                     continue;
