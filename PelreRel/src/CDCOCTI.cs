@@ -171,11 +171,11 @@ namespace PelreRel
                 log.Warn("Removing backup call files failed");
             }
 
-            // The timer is one-shot (period -1), so a callback never overlaps the next; it is
-            // re-armed only at the end of PollTimerCallback. Being static, only the first instance
-            // ever creates it.
+            // The timer is one-shot (period Timeout.Infinite), so a callback never overlaps the
+            // next; it is re-armed only at the end of PollTimerCallback. Being static, only the
+            // first instance ever creates it.
             if (_polltimer == null)
-                _polltimer = new System.Threading.Timer(PollTimerCallback, null, TIME_INTERVAL_IN_MILLISECONDS, -1);
+                _polltimer = new System.Threading.Timer(PollTimerCallback, null, TIME_INTERVAL_IN_MILLISECONDS, Timeout.Infinite);
         }
 
         public static OpenCTIObject_Call getCallByID(string callID)
@@ -263,7 +263,7 @@ namespace PelreRel
                 else
                 {
                     // is there a need to read commands from data server?
-                    now = System.DateTime.Now.Ticks / 10000;
+                    now = System.DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond;
                     // Both sides are in milliseconds (1 tick is 100 ns, so 10000 ticks make 1 ms).
                     // With a poll interval of 2000 and now = 50000, nextPoll becomes 52000, and it
                     // fires again once now reaches 52010.

@@ -57,8 +57,8 @@ namespace PelteLin.NET {
         private string sLastInfo = "";
 
         private void InitBlock() {
-            fState = 1;
-            fInfo = 0;
+            fState = OS_NEW;
+            fInfo = PelteLinConstants.INFO_NOINFO;
         }
 
         public virtual PelteLinObjects Collection {

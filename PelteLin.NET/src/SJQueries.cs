@@ -46,7 +46,7 @@ namespace PelteLin.NET {
                     {
 
                         log.Info("  no free SJQuery found...");
-                        if (Count < 100)
+                        if (Count < PelteLinConstants.MAXSJQUERIES)
                         {
                             log.Info("    create a new SJQuery (" + (Count + 1) +")...");
                             qry = new SJQuery( dbp, Count);  // der Index bezieht sich auf die einmal angelegten elemente
@@ -56,7 +56,7 @@ namespace PelteLin.NET {
                         }
                         else
                         {
-                            log.Error("  limit (" + 100 + ") exceeded.");
+                            log.Error("  limit (" + PelteLinConstants.MAXSJQUERIES + ") exceeded.");
                             throw new PelteLinException("Can not create new SJQuery. Too many in use!");
                         }
                     }
@@ -92,7 +92,7 @@ namespace PelteLin.NET {
 			this.dbp = dbp;
 			
 			int i;
-			for (i = 0; i < 20; i++)
+			for (i = 0; i < PelteLinConstants.MINSJQUERIES; i++)
 			{
 				SJQuery qry = new SJQuery(this.dbp, i);
                 Add(qry);

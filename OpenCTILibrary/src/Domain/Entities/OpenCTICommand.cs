@@ -2,6 +2,7 @@ using System;
 using log4net;
 using System.Reflection;
 using System.Collections.Generic;
+using OpenCTILibrary.Impl;
 
 namespace OpenCTILibrary.Domain.Entities
 {
@@ -102,7 +103,7 @@ namespace OpenCTILibrary.Domain.Entities
 				// 10:01:08.
 				DateTime mainDate = created.Add(delta);
 				TimeSpan diff = DateTime.Now.Subtract(mainDate);
-				if (diff.TotalSeconds > 8) { // actually 8 sec delta is default, but configurable with delta argument
+				if (diff.TotalSeconds > OpenCTIBasics.SECONDS_UNTIL_COMMAND_IS_OBSOLETE) { // actually 8 sec delta is default, but configurable with delta argument
 					rtrn = true;
 				}
 			} catch (Exception ex) {
@@ -119,7 +120,7 @@ namespace OpenCTILibrary.Domain.Entities
 			try {
 				DateTime created = DateTime.ParseExact(Created, "s", System.Globalization.CultureInfo.CurrentCulture);
 				TimeSpan diff = DateTime.Now.Subtract(created);
-				if (diff.TotalSeconds > 8) {
+				if (diff.TotalSeconds > OpenCTIBasics.SECONDS_UNTIL_COMMAND_IS_OBSOLETE) {
 					rtrn = true;
 				}
 			} catch (Exception ex) {

@@ -97,7 +97,7 @@ namespace PelreRel.Domain.Entities
             * 
             */
 
-            int iPhoneNumberType = 0;
+            int iPhoneNumberType = NUMBER_FORMAT_TYPE_UNDEFINED;
 
             string sLocalInterRule = DALRIVIKPhoneNumber.LocalInterRule;
             string sLocalLongDistRule = DALRIVIKPhoneNumber.LocalLongDistRule;

@@ -709,7 +709,7 @@ namespace PelreRel.Domain.Services
             call_obj = new OpenCTIObject_Call();
             call_obj.CallId = callID.ToString();
             call_obj.DialedNumber = number_obj;
-            call_obj.CallDirection = 2;
+            call_obj.CallDirection = OpenCTIBasics.CALLTYPE_OUTGOING;
             call_obj.DialedSFNumber = number;
             if (!string.IsNullOrEmpty(objectID))
             {
@@ -729,7 +729,7 @@ namespace PelreRel.Domain.Services
             }
 
             action = new OpenCTIObject_Action();
-            action.Perform = 10;
+            action.Perform = OpenCTIBasics.ACTION_DIALINGCALL;
             action.Call = call_obj;
             // The id is generated after CallId and the linked object are set on call_obj, so that
             // it can use them.
@@ -769,7 +769,7 @@ namespace PelreRel.Domain.Services
         bool isHoldCommand = false;
         OpenCTIObject_Action action = CDCOCTI.getActionByCallID(callID.ToString());
         if(!object.ReferenceEquals(action, null)){
-          isHoldCommand = (action.Perform==40);
+          isHoldCommand = (action.Perform==OpenCTIBasics.ACTION_HOLDCALL);
         }
         if(!isHoldCommand){
           int tapi_callid;
@@ -808,10 +808,10 @@ namespace PelreRel.Domain.Services
             call_obj = new OpenCTIObject_Call();
             call_obj.CallId = callID.ToString();
             call_obj.DialedNumber = new OpenCTIObject_Number();
-            call_obj.CallDirection = 1;
+            call_obj.CallDirection = OpenCTIBasics.CALLTYPE_INCOMING;
 
             action = new OpenCTIObject_Action();
-            action.Perform = 20;
+            action.Perform = OpenCTIBasics.ACTION_ANSWERCALL;
             action.Call = call_obj;
             call_obj.Params.Add("MirageCallId", OpenCTIObject_Call.GenerateMirageCallId(call_obj, CDCOCTI.WebServiceUser));
             CDCOCTI.OpenCTIObject.Actions.Add(action);
@@ -820,7 +820,7 @@ namespace PelreRel.Domain.Services
           else
           {
             log.Debug("Action for call " + callID + " to answer already exists!");
-            action.Perform = 20;
+            action.Perform = OpenCTIBasics.ACTION_ANSWERCALL;
             OpenCTIObject_CallService.AnswerCall(action.Call);
             functionReturnValue = true;
           }
@@ -881,7 +881,7 @@ namespace PelreRel.Domain.Services
         action = CDCOCTI.getActionByCallID(callID.ToString());
         if (!object.ReferenceEquals(action, null))
         {
-          action.Perform = 50;
+          action.Perform = OpenCTIBasics.ACTION_HANGUPCALL;
           functionReturnValue = true;
           OpenCTIObject_CallService.EndCall(action.Call);
         }
@@ -952,7 +952,7 @@ namespace PelreRel.Domain.Services
         action = CDCOCTI.getActionByCallID(callID.ToString());
         if (!object.ReferenceEquals(action, null))
         {
-          action.Perform = 40;
+          action.Perform = OpenCTIBasics.ACTION_HOLDCALL;
           functionReturnValue = true;
         }
         else
@@ -1102,11 +1102,11 @@ namespace PelreRel.Domain.Services
           if (action.Perform != newState)
           {
             action.Perform = newState;
-            if (newState == 20 || newState == 21)
+            if (newState == OpenCTIBasics.ACTION_ANSWERCALL || newState == OpenCTIBasics.ACTION_ANSWERCALL_ACK)
             {
               OpenCTIObject_CallService.AnswerCall(action.Call);
             }
-            else if (newState == 50 || newState == 51)
+            else if (newState == OpenCTIBasics.ACTION_HANGUPCALL || newState == OpenCTIBasics.ACTION_HANGUPCALL_ACK)
             {
               OpenCTIObject_CallService.EndCall(action.Call);
             }
@@ -1141,7 +1141,7 @@ namespace PelreRel.Domain.Services
         log.Debug("Processing " + OpenCTIBasics.GetCommandAsText(command.Perform) + "-command " + command.CommandId + " for call " + command.CallId + "...");
         switch (command.Perform)
         {
-          case 1:
+          case OpenCTIBasics.COMMAND_DIAL:
           {
             bool mustDial;
             mustDial = true;
@@ -1177,42 +1177,42 @@ namespace PelreRel.Domain.Services
             }
             break;
           }
-          case 3:
+          case OpenCTIBasics.COMMAND_ANSWER:
           {
             functionReturnValue=Answer(SWUtil.strToIntDef(command.CallId, 0));
             break;
           }
-          case 4:
+          case OpenCTIBasics.COMMAND_HANGUP:
           {
             functionReturnValue=Hangup(SWUtil.strToIntDef(command.CallId, 0));
             break;
           }
-          case 6:
+          case OpenCTIBasics.COMMAND_TERMINATE:
           {
             functionReturnValue=Terminate(SWUtil.strToIntDef(command.CallId, 0));
             break;
           }
-          case 2:
+          case OpenCTIBasics.COMMAND_HOLD:
           {
             functionReturnValue=Hold(SWUtil.strToIntDef(command.CallId, 0));
             break;
           }
-          case 5:
+          case OpenCTIBasics.COMMAND_SETUPTRANSFER:
           {
             functionReturnValue=SetupTransfer(SWUtil.strToIntDef(command.CallId, 0), command.Number);
             break;
           }
-		  case 9:
+		  case OpenCTIBasics.COMMAND_COMPLETETRANSFER:
           {
             functionReturnValue = CompleteTransfer(SWUtil.strToIntDef(command.CallId, 0));
             break;
           }
-          case 8:
+          case OpenCTIBasics.COMMAND_ONESTEPTRANSFER:
           {
             functionReturnValue=BlindTransfer(SWUtil.strToIntDef(command.CallId, 0), command.Number);
             break;
           }
-          case 7:
+          case OpenCTIBasics.COMMAND_REFRESHSETTINGS:
           {
             functionReturnValue = true;
             break;

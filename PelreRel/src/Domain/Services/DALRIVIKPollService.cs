@@ -318,7 +318,7 @@ namespace PelreRel.Domain.Services
                             cAction = actAction;
                             break;
                         }
-                        else if (cdccall.JobMode == 2 && actAction.Call.CallDirection == 2 && actAction.Call.CallId == "0")
+                        else if (cdccall.JobMode == (int)CDCOCTI.CallMode.OUTBOUND && actAction.Call.CallDirection == (int)CDCOCTI.CallDirection.OUTBOUND && actAction.Call.CallId == "0")
                         {
                             actAction.Call.CallId = cdccall.hTapiCall.ToString();
                             cAction = actAction;

@@ -40,7 +40,7 @@ namespace PelreRel.Domain.Services
                         switchedCallAction = action;
                         break;
                     }
-                    else if (cdccall.JobMode == 2 && action.Call.CallDirection == 2 && action.Call.CallId == "0")
+                    else if (cdccall.JobMode == (int)CDCOCTI.CallMode.OUTBOUND && action.Call.CallDirection == (int)CDCOCTI.CallDirection.OUTBOUND && action.Call.CallId == "0")
                     {
                         log.Warn("Found CallId 0 in outgoing Call at Switched..Check.");
                         action.Call.CallId = cdccall.hTapiCall.ToString();
