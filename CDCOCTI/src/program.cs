@@ -40,7 +40,7 @@ namespace CDCOCTI
                 // The name includes the "Global\" prefix plus the domain and user, so there is one
                 // running copy per user across all sessions. If the mutex already exists,
                 // createdNew is false and this copy exits.
-                Mutex m = new Mutex(true, mutName, out createdNew);
+                Mutex mutex = new Mutex(true, mutName, out createdNew);
                 if (createdNew != true)
                 {
                     Console.WriteLine("CDCOCTI is already running");
@@ -74,19 +74,19 @@ namespace CDCOCTI
 
                 Assembly assembly;
                 assembly = Assembly.GetExecutingAssembly();
-                string v = assembly.GetName().Version.ToString();
+                string fullVersion = assembly.GetName().Version.ToString();
 
                 FileVersionInfo versionInfo = FileVersionInfo.GetVersionInfo(assembly.Location);
 
                 // Major and minor versions are the same as assemlby version, use the file version 
-                string v2=versionInfo.FileMajorPart.ToString()+versionInfo.FileMinorPart.ToString();
+                string shortVersion=versionInfo.FileMajorPart.ToString()+versionInfo.FileMinorPart.ToString();
 
                 string OCTIURL = "";
                 string OCTIUser = "";
                 string OCTIPassword = "";
 
-                Console.WriteLine("CDCOCTI " + v + " started...");
-                log.Info("CDCOCTI " + v + " started...");
+                Console.WriteLine("CDCOCTI " + fullVersion + " started...");
+                log.Info("CDCOCTI " + fullVersion + " started...");
                 log.Info("CDCOCTI running for user " + Environment.UserDomainName+@"\"+Environment.UserName);
 
                 if (args.Length >= 1)
@@ -152,7 +152,7 @@ namespace CDCOCTI
                     proxyPW = "";
                 }
 
-                PelreRel.CDCOCTI dalrivikOCSrv = new PelreRel.CDCOCTI(ConfigurationManager.AppSettings["SwitchURL"], OCTIURL ,OCTIUser, OCTIPassword, v, v2, daysToKeepCallFiles, proxyURL, proxyUser, proxyPW);
+                PelreRel.CDCOCTI dalrivikOCSrv = new PelreRel.CDCOCTI(ConfigurationManager.AppSettings["SwitchURL"], OCTIURL ,OCTIUser, OCTIPassword, fullVersion, shortVersion, daysToKeepCallFiles, proxyURL, proxyUser, proxyPW);
 
                 // The TAPI log check stays off while no log file is configured. Missing numbers
                 // keep LogCheck's own defaults.
@@ -173,7 +173,7 @@ namespace CDCOCTI
                 Console.WriteLine("CDCOCTI ended.");
                 // Holding a reference to the mutex until here keeps it from being collected and
                 // released during the wait loop, which would let a second copy start.
-                GC.KeepAlive(m);
+                GC.KeepAlive(mutex);
 
             }
             catch (Exception ex)

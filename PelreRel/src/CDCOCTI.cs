@@ -467,12 +467,12 @@ namespace PelreRel
                     string DALRIVIKBinary = dalrivikBaseService.DALRIVIKProductname;
                     bool isDALRIVIKRunning = false;
                     Process[] processes = Process.GetProcessesByName(DALRIVIKBinary);
-                    int xOCTISessionID = Process.GetCurrentProcess().SessionId;
+                    int ownSessionId = Process.GetCurrentProcess().SessionId;
                     foreach (Process process in processes)
                     {
                         // Only a DALRIVIK process in this agent's own session counts, so another
                         // logged-on user's DALRIVIK does not keep this agent alive.
-                        if (process.SessionId == xOCTISessionID)
+                        if (process.SessionId == ownSessionId)
                         {
                             isDALRIVIKRunning = true;
                             break;

@@ -369,7 +369,7 @@ namespace PelteLin.NET {
          */
         public virtual int CompareTo(object o) {
             int iRes = 0;
-            PelteLinObject oItem1 = (PelteLinObject)o;
+            PelteLinObject other = (PelteLinObject)o;
             SWDataField sField;
             if (!collection.Sortfield.Equals("")) {
                 sField = getFieldByName(collection.Sortfield);
@@ -380,24 +380,24 @@ namespace PelteLin.NET {
                         case DB_BOOL:
                         case DB_TINYINT:
                         case DB_BIGINT:
-                            iRes = sField.AsInteger.CompareTo(oItem1.getFieldByName(collection.Sortfield).AsInteger);
+                            iRes = sField.AsInteger.CompareTo(other.getFieldByName(collection.Sortfield).AsInteger);
                             break;
                         case DB_SINGLE:
                         case DB_DOUBLE:
                         case DB_NUMERIC:
-                            iRes = sField.AsDouble.CompareTo(oItem1.getFieldByName(collection.Sortfield).AsDouble);
+                            iRes = sField.AsDouble.CompareTo(other.getFieldByName(collection.Sortfield).AsDouble);
                             break;
                         case DB_CHAR:
                         case DB_VARCHAR:
-                            iRes = sField.AsString.CompareTo(oItem1.getFieldByName(collection.Sortfield).AsString);
+                            iRes = sField.AsString.CompareTo(other.getFieldByName(collection.Sortfield).AsString);
                             break;
                         case DB_DATE:
                         case DB_TIME:
                         case DB_TIMESTAMP:
-                            iRes = sField.AsDate.CompareTo(oItem1.getFieldByName(collection.Sortfield).AsDate);
+                            iRes = sField.AsDate.CompareTo(other.getFieldByName(collection.Sortfield).AsDate);
                             break;
                         case DB_LONGVARCHAR:
-                            iRes = sField.AsString.CompareTo(oItem1.getFieldByName(collection.Sortfield).AsString);
+                            iRes = sField.AsString.CompareTo(other.getFieldByName(collection.Sortfield).AsString);
                             break;
                         default:
                             throw new PelteLinException("compareTo: Datatype of field  " + sField.FieldnameFromDef + " is not supported yet.");

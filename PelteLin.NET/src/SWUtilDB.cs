@@ -48,8 +48,8 @@ namespace PelteLin.NET
                         {
                             if (reader.Read())
                             {
-                                int sqlanswer = reader.GetOrdinal(field);
-                                if (reader.IsDBNull(sqlanswer))
+                                int ordinal = reader.GetOrdinal(field);
+                                if (reader.IsDBNull(ordinal))
                                 {
                                     stringresult = "";
                                 }
@@ -92,8 +92,8 @@ namespace PelteLin.NET
                 {
                     if (reader.Read())
                     {
-                        int sqlanswer = reader.GetOrdinal(field);
-                        if (reader.IsDBNull(sqlanswer))
+                        int ordinal = reader.GetOrdinal(field);
+                        if (reader.IsDBNull(ordinal))
                         {
                             stringresult = "";
                         }
@@ -254,8 +254,8 @@ namespace PelteLin.NET
                         while ((maxRows == 0 || num < maxRows) && reader.Read())
                         {
                             num = num + 1;
-                            int sqlanswer = reader.GetOrdinal(field);
-                            if (reader.IsDBNull(sqlanswer))
+                            int ordinal = reader.GetOrdinal(field);
+                            if (reader.IsDBNull(ordinal))
                             {
                                 if (!ignoreNulls)
                                     intresults.Add(0);
@@ -718,22 +718,22 @@ namespace PelteLin.NET
             String retVal = nullValue;
             // -1 stands for "field not found". The lookup error is logged and nullValue is
             // returned instead of throwing.
-            int sqlanswer = -1;
+            int ordinal = -1;
             try
             {
-                sqlanswer = reader.GetOrdinal(fieldname);
+                ordinal = reader.GetOrdinal(fieldname);
             }
             catch (Exception e)
             {
                 log.Error("The fieldname '" + fieldname + "' does not exist in reader", e);
             }
-            if (sqlanswer >= 0)
+            if (ordinal >= 0)
             {
-                if (!reader.IsDBNull(sqlanswer))
+                if (!reader.IsDBNull(ordinal))
                 {
                     // GetString throws for a non-string column, and this method has no catch
                     // around it.
-                    retVal = reader.GetString(sqlanswer);
+                    retVal = reader.GetString(ordinal);
                 }
             }
             return retVal;
@@ -743,32 +743,32 @@ namespace PelteLin.NET
         public static int getIntFromReader(SqlDataReader reader, string fieldname, int nullValue = 0)
         {
             int retVal = nullValue;
-            int sqlanswer = -1;
+            int ordinal = -1;
             try
             {
-                sqlanswer = reader.GetOrdinal(fieldname);
+                ordinal = reader.GetOrdinal(fieldname);
             }
             catch (Exception e)
             {
                 log.Error("The fieldname '" + fieldname + "' does not exist in reader", e);
             }
-            if (sqlanswer >= 0)
+            if (ordinal >= 0)
             {
-                if (!reader.IsDBNull(sqlanswer))
+                if (!reader.IsDBNull(ordinal))
                 {
                     // Only 8, 16 and 32 bit integers are widened. A bigint, decimal or bit column
                     // throws to the caller.
-                    if (reader.GetFieldType(sqlanswer) == typeof(int))
+                    if (reader.GetFieldType(ordinal) == typeof(int))
                     {
-                        retVal = reader.GetInt32(sqlanswer);
+                        retVal = reader.GetInt32(ordinal);
                     }
-                    else if (reader.GetFieldType(sqlanswer) == typeof(short))
+                    else if (reader.GetFieldType(ordinal) == typeof(short))
                     {
-                        retVal = reader.GetInt16(sqlanswer);
+                        retVal = reader.GetInt16(ordinal);
                     }
-                    else if (reader.GetFieldType(sqlanswer) == typeof(byte))
+                    else if (reader.GetFieldType(ordinal) == typeof(byte))
                     {
-                        retVal = reader.GetByte(sqlanswer);
+                        retVal = reader.GetByte(ordinal);
                     }
                     else
                     {
@@ -784,36 +784,36 @@ namespace PelteLin.NET
         public static long getLongFromReader(SqlDataReader reader, string fieldname, long nullValue = 0)
         {
             long retVal = nullValue;
-            int sqlanswer = -1;
+            int ordinal = -1;
             try
             {
-                sqlanswer = reader.GetOrdinal(fieldname);
+                ordinal = reader.GetOrdinal(fieldname);
             }
             catch (Exception e)
             {
                 log.Error("The fieldname '" + fieldname + "' does not exist in reader", e);
             }
-            if (sqlanswer >= 0)
+            if (ordinal >= 0)
             {
-                if (!reader.IsDBNull(sqlanswer))
+                if (!reader.IsDBNull(ordinal))
                 {
                     // Integer types from tinyint to bigint are widened to long. decimal or numeric
                     // columns throw.
-                    if (reader.GetFieldType(sqlanswer) == typeof(long))
+                    if (reader.GetFieldType(ordinal) == typeof(long))
                     {
-                        retVal = reader.GetInt64(sqlanswer);
+                        retVal = reader.GetInt64(ordinal);
                     }
-                    else if (reader.GetFieldType(sqlanswer) == typeof(int))
+                    else if (reader.GetFieldType(ordinal) == typeof(int))
                     {
-                        retVal = reader.GetInt32(sqlanswer);
+                        retVal = reader.GetInt32(ordinal);
                     }
-                    else if (reader.GetFieldType(sqlanswer) == typeof(short))
+                    else if (reader.GetFieldType(ordinal) == typeof(short))
                     {
-                        retVal = reader.GetInt16(sqlanswer);
+                        retVal = reader.GetInt16(ordinal);
                     }
-                    else if (reader.GetFieldType(sqlanswer) == typeof(byte))
+                    else if (reader.GetFieldType(ordinal) == typeof(byte))
                     {
-                        retVal = reader.GetByte(sqlanswer);
+                        retVal = reader.GetByte(ordinal);
                     }
                     else
                     {
@@ -828,32 +828,32 @@ namespace PelteLin.NET
         public static double getFloatFromReader(SqlDataReader reader, string fieldname, double nullValue = 0.0d)
         {
             double retVal = nullValue;
-            int sqlanswer = -1;
+            int ordinal = -1;
             try
             {
-                sqlanswer = reader.GetOrdinal(fieldname);
+                ordinal = reader.GetOrdinal(fieldname);
             }
             catch (Exception e)
             {
                 log.Error("The fieldname '" + fieldname + "' does not exist in reader", e);
             }
-            if (sqlanswer >= 0)
+            if (ordinal >= 0)
             {
-                if (!reader.IsDBNull(sqlanswer))
+                if (!reader.IsDBNull(ordinal))
                 {
                     // decimal is converted to double and may lose precision. Any other type
                     // silently returns nullValue instead of throwing.
-                    if (reader.GetFieldType(sqlanswer) == typeof(double))
+                    if (reader.GetFieldType(ordinal) == typeof(double))
                     {
-                        retVal = reader.GetDouble(sqlanswer);
+                        retVal = reader.GetDouble(ordinal);
                     }
-                    else if (reader.GetFieldType(sqlanswer) == typeof(float))
+                    else if (reader.GetFieldType(ordinal) == typeof(float))
                     {
-                        retVal = reader.GetFloat(sqlanswer);
+                        retVal = reader.GetFloat(ordinal);
                     }
-                    else if (reader.GetFieldType(sqlanswer) == typeof(decimal))
+                    else if (reader.GetFieldType(ordinal) == typeof(decimal))
                     {
-                        retVal = System.Convert.ToDouble(reader.GetDecimal(sqlanswer));
+                        retVal = System.Convert.ToDouble(reader.GetDecimal(ordinal));
                     }
                 }
             }
@@ -864,22 +864,22 @@ namespace PelteLin.NET
         public static DateTime getDateTimeFromReader(SqlDataReader reader, string fieldname, DateTime nullValue)
         {
             DateTime retVal = nullValue;
-            int sqlanswer = -1;
+            int ordinal = -1;
             try
             {
-                sqlanswer = reader.GetOrdinal(fieldname);
+                ordinal = reader.GetOrdinal(fieldname);
             }
             catch (Exception e)
             {
                 log.Error("The fieldname '" + fieldname + "' does not exist in reader", e);
             }
-            if (sqlanswer >= 0)
+            if (ordinal >= 0)
             {
-                if (!reader.IsDBNull(sqlanswer))
+                if (!reader.IsDBNull(ordinal))
                 {
                     // GetDateTime throws for date-only or datetimeoffset columns that are not
                     // mapped to DateTime, and for string columns.
-                    retVal = reader.GetDateTime(sqlanswer);
+                    retVal = reader.GetDateTime(ordinal);
                 }
             }
             return retVal;

@@ -171,11 +171,11 @@ namespace PelreRel.Impl
                         List<DateTime> dates = new List<DateTime>();
                         foreach (var strDate in rgTimes)
                         {
-                            DateTime iDate = SWUtil.getDateTimeFromISOString(strDate);
-                            TimeSpan storedAgeTimeSpan = DateTime.Now - iDate;
+                            DateTime date = SWUtil.getDateTimeFromISOString(strDate);
+                            TimeSpan storedAgeTimeSpan = DateTime.Now - date;
                             if (storedAgeTimeSpan.TotalMinutes <= timerangeInMins)
                             {
-                                dates.Add(iDate);
+                                dates.Add(date);
                             }
 
                         }
@@ -195,13 +195,13 @@ namespace PelreRel.Impl
                                     // format parsed above.
                                     dates.Add(DateTime.Now);
                                     string catDates = "";
-                                    foreach (var iDate in dates)
+                                    foreach (var date in dates)
                                     {
                                         if (!string.IsNullOrEmpty(catDates))
                                         {
                                             catDates += ";";
                                         }
-                                        catDates += SWUtil.getDateTimeToISOStr(iDate);
+                                        catDates += SWUtil.getDateTimeToISOStr(date);
                                     }
                                     writeToRegistry(regPath, regKey, catDates);
                                     log.Debug(string.Format("New Occurrance is stored in {0} {1}.", regPath, regKey));
@@ -288,11 +288,11 @@ namespace PelreRel.Impl
                 // a copy that succeeded is analyzed.
                 tempFilePath = Path.GetTempFileName();
                 bool copied = false;
-                int maxTry = 0;
+                int tries = 0;
                 // The condition allows up to four copy attempts, with 200 ms between them.
-                while (maxTry <= 3)
+                while (tries <= 3)
                 {
-                    maxTry++;
+                    tries++;
                     try
                     {
                         File.Copy(pathOfLogfile, tempFilePath, true);
@@ -379,18 +379,18 @@ namespace PelreRel.Impl
         /// <summary>
         /// Checks if the line starts with a know valid log time
         /// </summary>
-        /// <param name="x">Logline</param>
+        /// <param name="line">Logline</param>
         /// <returns>True if the line is valid to be analyzed</returns>
-        private bool isAValidLogLine(string x)
+        private bool isAValidLogLine(string line)
         {
             bool res = false;
             // posTimeStart is 1-based. A line only counts if it is long enough to hold 8
             // characters from there, and the first two and last two of them parse as non-negative
             // integers. For example, with 12, the characters at index 11–18 must look like
             // "hh:mm:ss".
-            if (x.Length > posTimeStart + 8)
+            if (line.Length > posTimeStart + 8)
             {
-                string s = x.Substring(posTimeStart - 1, 8);
+                string s = line.Substring(posTimeStart - 1, 8);
                 res = (SWUtil.strToIntDef(s.Substring(0, 2), -1) >= 0)
                     && (SWUtil.strToIntDef(s.Substring(6, 2), -1) >= 0);
             }
@@ -408,8 +408,8 @@ namespace PelreRel.Impl
         public string readFromRegistry(string subKey, string keyName)
         {
             RegistryKey rk = Registry.CurrentUser;
-            RegistryKey sk1 = rk.OpenSubKey(subKey);
-            if (sk1 == null)
+            RegistryKey regSubKey = rk.OpenSubKey(subKey);
+            if (regSubKey == null)
             {
                 return null;
             }
@@ -420,7 +420,7 @@ namespace PelreRel.Impl
                     // The value name is upper-cased on both read and write, so lookups do not
                     // depend on the case of the configured key. A value of a type other than
                     // string throws on the cast and gives null.
-                    return (string)sk1.GetValue(keyName.ToUpper());
+                    return (string)regSubKey.GetValue(keyName.ToUpper());
                 }
                 catch (Exception ex)
                 {
@@ -429,7 +429,7 @@ namespace PelreRel.Impl
                 }
                 finally
                 {
-                    sk1.Close();
+                    regSubKey.Close();
                 }
             }
         }
@@ -449,9 +449,9 @@ namespace PelreRel.Impl
                 // CreateSubKey opens the key or creates it under HKEY_CURRENT_USER. An empty
                 // regPath or regKey reaches here when occurrences are counted without a registry
                 // key configured.
-                RegistryKey sk1 = rk.CreateSubKey(subKey);
-                sk1.SetValue(keyName.ToUpper(), theValue);
-                sk1.Close();
+                RegistryKey regSubKey = rk.CreateSubKey(subKey);
+                regSubKey.SetValue(keyName.ToUpper(), theValue);
+                regSubKey.Close();
 
                 return true;
             }
@@ -478,14 +478,14 @@ namespace PelreRel.Impl
             // The using statement also closes the FileStream.
             using (FileStream fs = new FileStream(filepath, FileMode.Open, FileAccess.Read))
             {
-                int i, filepathLength = 0;
+                int i, offsetFromEnd = 0;
                 StringBuilder sb = new StringBuilder();
 
-                // When the position is set to filepathLength and filemode is set to Read, 
+                // When the position is set to offsetFromEnd and filemode is set to Read, 
                 // business logic will take us to the last line of the input file.
-                for (; -filepathLength < fs.Length; filepathLength--)
+                for (; -offsetFromEnd < fs.Length; offsetFromEnd--)
                 {
-                    fs.Seek(filepathLength - 1, SeekOrigin.End);
+                    fs.Seek(offsetFromEnd - 1, SeekOrigin.End);
                     i = fs.ReadByte();
 
                     // Moved business login into if block as Environment.NewLine is 2 chars in length.

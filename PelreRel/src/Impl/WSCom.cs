@@ -308,10 +308,10 @@ namespace PelreRel.Impl
           if (s.IndexOf("{ \"result\": false") == 0)
           {
             ret = true;
-            int knatschname = s.Length - "{ \"result\": false".Length - 1;
-            if (knatschname > 0)
+            int errorLength = s.Length - "{ \"result\": false".Length - 1;
+            if (errorLength > 0)
             {
-              errmsg = s.Substring("{ \"result\": false".Length, knatschname - 1);
+              errmsg = s.Substring("{ \"result\": false".Length, errorLength - 1);
               if (errmsg.Left(1) == ",")
                 errmsg = errmsg.Right(errmsg.Length - 1).Trim();
               else

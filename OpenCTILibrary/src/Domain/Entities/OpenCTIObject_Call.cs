@@ -144,9 +144,9 @@ namespace OpenCTILibrary.Domain.Entities
         public string SmallInfo()
         {
             String rtrn;
-            String numbers, calleR = "";
-            calleR = "";
-            if (this.CallerNumber != null) calleR = this.CallerNumber.Number;
+            String numbers, caller = "";
+            caller = "";
+            if (this.CallerNumber != null) caller = this.CallerNumber.Number;
             numbers = "";
             if (this.DialedNumber != null) numbers = this.DialedNumber.Number;
             // The switch compares against constants of CallDirection; any other value falls to the
@@ -157,13 +157,13 @@ namespace OpenCTILibrary.Domain.Entities
                     rtrn = "outgoing call " + this.CallId + " to " + numbers;
                     break;
                 case OpenCTILibrary.Domain.Values.CallDirection.incomingCall:
-                    rtrn = "incoming call " + this.CallId + " from " + calleR;
+                    rtrn = "incoming call " + this.CallId + " from " + caller;
                     break;
                 case OpenCTILibrary.Domain.Values.CallDirection.internalCall:
-                    rtrn = "internal call " + this.CallId + " " + numbers + "/" + calleR;
+                    rtrn = "internal call " + this.CallId + " " + numbers + "/" + caller;
                     break;
                 default:
-                    rtrn = "unknown call " + this.CallId + " " + numbers + "/" + calleR;
+                    rtrn = "unknown call " + this.CallId + " " + numbers + "/" + caller;
                     break;
             }
             return rtrn;
@@ -173,9 +173,9 @@ namespace OpenCTILibrary.Domain.Entities
         {
             StringBuilder sb = new StringBuilder();
             sb.Append("Call " + txt + " CallId=" + this.CallId + ", ");
-            string numbers, calleR = "";
-            calleR = "";
-            if (this.CallerNumber != null) calleR = this.CallerNumber.Number;
+            string numbers, caller = "";
+            caller = "";
+            if (this.CallerNumber != null) caller = this.CallerNumber.Number;
             numbers = "";
             if (this.DialedNumber != null) numbers = this.DialedNumber.Number;
             switch (this.CallDirection)
@@ -184,13 +184,13 @@ namespace OpenCTILibrary.Domain.Entities
                     sb.Append("outgoing call " + this.CallId + " to " + numbers);
                     break;
                 case OpenCTILibrary.Domain.Values.CallDirection.incomingCall:
-                    sb.Append("incoming call " + this.CallId + " from " + calleR);
+                    sb.Append("incoming call " + this.CallId + " from " + caller);
                     break;
                 case OpenCTILibrary.Domain.Values.CallDirection.internalCall:
-                    sb.Append("internal call " + this.CallId + " " + numbers + "/" + calleR);
+                    sb.Append("internal call " + this.CallId + " " + numbers + "/" + caller);
                     break;
                 default:
-                    sb.Append("unknown call " + this.CallId + " " + numbers + "/" + calleR);
+                    sb.Append("unknown call " + this.CallId + " " + numbers + "/" + caller);
                     break;
             }
             if (!string.IsNullOrEmpty(this.WhoId)) sb.Append(" WhoId=" + this.WhoId);

@@ -11,7 +11,7 @@ namespace OpenCTILibrary.Domain.Entities
         private static readonly ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
         private String version;
         private String username;
-        private int dalriVikStatus;
+        private int dalrivikStatus;
         private DateTime lastUpdate;
         private String status_text;
         private Dictionary<String, String> octiSettings;
@@ -30,8 +30,8 @@ namespace OpenCTILibrary.Domain.Entities
 
         public int DALRIVIKStatus
         {
-            get { return dalriVikStatus; }
-            set { dalriVikStatus = value; }
+            get { return dalrivikStatus; }
+            set { dalrivikStatus = value; }
         }
 
         public DateTime LastUpdate

@@ -101,12 +101,12 @@ namespace OpenCTILibrary.Domain.Services
         {
             if (CallHistory.Count > length)
             {
-                OpenCTIObject_Calls getHistory = new OpenCTIObject_Calls();
+                OpenCTIObject_Calls history = new OpenCTIObject_Calls();
                 for (int i = CallHistory.Count - 1; i >= CallHistory.Count - length; i -= 1)
                 {
-                    getHistory.Add(CallHistory[i]);
+                    history.Add(CallHistory[i]);
                 }
-                return getHistory;
+                return history;
             }
             else
             {

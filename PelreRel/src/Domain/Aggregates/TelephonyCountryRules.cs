@@ -59,20 +59,20 @@ namespace PelreRel.Domain.Aggregates
             bool reval = false;
             try
             {
-                RegistryKey regLocalMax64 = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
-                if (regLocalMax64 == null)
+                RegistryKey regLocalMachine = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
+                if (regLocalMachine == null)
                 {
-                    regLocalMax64 = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32);
+                    regLocalMachine = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32);
                     log.Debug("TelephonyCountryRules.LoadGlobalTelephonyRules read from 32bit registry");
                 }
                 else
                     log.Debug("TelephonyCountryRules.LoadGlobalTelephonyRules read from 64bit registry");
                 // The first key name is tried, then the alternative name; if neither exists
                 // nothing is loaded and false is returned.
-                RegistryKey regCountry = regLocalMax64.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Telephony\Country List");
+                RegistryKey regCountry = regLocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Telephony\Country List");
                 if (regCountry == null)
                 {
-                    regCountry = regLocalMax64.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Telephony\Country/region List");
+                    regCountry = regLocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Telephony\Country/region List");
                 }
                 if (regCountry != null)
                 {
@@ -103,7 +103,7 @@ namespace PelreRel.Domain.Aggregates
                     regCountry.Close();
                     reval = true;
                 }
-                regLocalMax64.Close();
+                regLocalMachine.Close();
             }
             catch(Exception e)
             {

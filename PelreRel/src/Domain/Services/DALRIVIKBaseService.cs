@@ -690,8 +690,8 @@ namespace PelreRel.Domain.Services
         }
         else
         {
-          string xLine = "";
-          callID = dalrivikApp.MakeCall(number, ref xLine);
+          string custField = "";
+          callID = dalrivikApp.MakeCall(number, ref custField);
         }
 
         log.Debug("Making call to " + number + " using DALRIVIK App returns " + callID);
@@ -1465,10 +1465,10 @@ namespace PelreRel.Domain.Services
         }
 
         // now calculate the cutAtInbound and addPrefixInbound values
-        bool added02;
-        added02 = false;
-        functionReturnValue &= syncIncOutRemAddInDALRIVIKRegistry(incomingPrefixToAdd, outgoingPrefixToAdd, incomingPrefixToRemove, outgoingPrefixToRemove, out added02, useDialoptionsSoftphone);
-        dalrivikRestartNec = dalrivikRestartNec || added02;
+        bool prefixesHaveChanged;
+        prefixesHaveChanged = false;
+        functionReturnValue &= syncIncOutRemAddInDALRIVIKRegistry(incomingPrefixToAdd, outgoingPrefixToAdd, incomingPrefixToRemove, outgoingPrefixToRemove, out prefixesHaveChanged, useDialoptionsSoftphone);
+        dalrivikRestartNec = dalrivikRestartNec || prefixesHaveChanged;
         if (useDialoptionsSoftphone)
         {
           // The reset runs after the regular sync, so its fixed values win over anything synced
@@ -1935,8 +1935,8 @@ namespace PelreRel.Domain.Services
         if (!String.IsNullOrEmpty(basePath) && !String.IsNullOrEmpty(regKeyName))
         {
           RegistryKey regKey;
-          bool statsStissDefaultValue;
-          statsStissDefaultValue = false;
+          bool isDefaultValue;
+          isDefaultValue = false;
           regKey = Registry.CurrentUser.OpenSubKey(basePath, true);
           if (regKey != null)
           {
@@ -1956,13 +1956,13 @@ namespace PelreRel.Domain.Services
                 }
                 else
                 {
-                  statsStissDefaultValue = true;
+                  isDefaultValue = true;
                 }
                 regKeyLM.Close();
               }
               else
               {
-                statsStissDefaultValue = true;
+                isDefaultValue = true;
               }
             }
             if (string.IsNullOrEmpty(value))
@@ -1972,7 +1972,7 @@ namespace PelreRel.Domain.Services
             // The current value is read from the base key, or from HKLM as a fallback. With
             // inOCTIarea the write goes to the OCTI subkey instead. So the value compared here is
             // not the one written, and a later call compares against the base value again.
-            if (value != newValue || statsStissDefaultValue)
+            if (value != newValue || isDefaultValue)
             {
               if (inOCTIarea)
               {
@@ -2033,8 +2033,8 @@ namespace PelreRel.Domain.Services
     /// </summary>
     public Boolean SaveUsernameInDALRIVIKRegistry(string username)
     {
-      Boolean functionReturnValue = false;
-      return setInDALRIVIKRegistry(DALRIVIKBaseService.dalrivikRegistryBasePath, "OCTIUser", username, out functionReturnValue, false, false);
+      Boolean valueHasChanged = false;
+      return setInDALRIVIKRegistry(DALRIVIKBaseService.dalrivikRegistryBasePath, "OCTIUser", username, out valueHasChanged, false, false);
     }
 
 
@@ -2045,12 +2045,12 @@ namespace PelreRel.Domain.Services
     /// </summary>
     public Boolean SaveURLInDALRIVIKRegistry(string url)
     {
-      Boolean functionReturnValue = false;
-      Boolean filterCheckResult;
-      Boolean checkResult;
-      filterCheckResult = setInDALRIVIKRegistry(DALRIVIKBaseService.dalrivikRegistryBasePath, "OCTIURL", url, out functionReturnValue, true, false);
-      checkResult = setInDALRIVIKRegistry(DALRIVIKBaseService.dalrivikRegistryBasePath, "OCTIURL", url, out functionReturnValue, false, false);
-      return filterCheckResult && checkResult;
+      Boolean valueHasChanged = false;
+      Boolean savedInOCTIArea;
+      Boolean savedInBaseKey;
+      savedInOCTIArea = setInDALRIVIKRegistry(DALRIVIKBaseService.dalrivikRegistryBasePath, "OCTIURL", url, out valueHasChanged, true, false);
+      savedInBaseKey = setInDALRIVIKRegistry(DALRIVIKBaseService.dalrivikRegistryBasePath, "OCTIURL", url, out valueHasChanged, false, false);
+      return savedInOCTIArea && savedInBaseKey;
     }
 
     /// <summary>
