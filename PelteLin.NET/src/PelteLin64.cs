@@ -130,7 +130,7 @@ namespace PelteLin.NET
             // get the exponent size:
             do
             {
-                lTest = (long)Math.Pow(64.0, (double)iExponent);
+                lTest = (long)Math.Pow(64.0, iExponent);
                 lVal2 = lValue / lTest;
                 iExponent++;
             } while (lVal2 >= 64);
@@ -138,7 +138,7 @@ namespace PelteLin.NET
             iExponent --;
             while (iExponent >= 0)
             {
-                lTest = (long)Math.Pow(64.0, (double)iExponent);
+                lTest = (long)Math.Pow(64.0, iExponent);
                 int iTmp = (int)(lValue / lTest);
                 sRet += getBase64Char(iTmp);
                 lValue -= lTest * iTmp;

@@ -607,8 +607,7 @@ namespace PelteLin.NET {
 
         public System.String addInsertStmtIDphrase()
         {
-            System.String retval = ";SELECT @@IDENTITY AS id";
-            return retval;
+            return ";SELECT @@IDENTITY AS id";
         }
 
         /// <summary>
@@ -768,11 +767,9 @@ namespace PelteLin.NET {
                     DataRow myDR = myDS.Tables["MyBLOBs"].Rows[0];
                     MyData = (byte[])myDR[blobfield];
 
-                    int ArraySize = new int();
-                    ArraySize = MyData.Length;
                     using (FileStream fs = new FileStream(targetfile, FileMode.Create, FileAccess.Write))
                     {
-                        fs.Write(MyData, 0, ArraySize);
+                        fs.Write(MyData, 0, MyData.Length);
                     }
                     ret = true;
                 }

@@ -433,8 +433,7 @@ namespace PelteLin.NET
         {
             // en-us forces '.' as the decimal separator whatever the thread culture is. "G" can
             // produce exponent form, such as 1E-05, which T-SQL reads as a float literal.
-            String s = d.ToString("G", new CultureInfo("en-us")); 
-            return s;
+            return d.ToString("G", new CultureInfo("en-us"));
         }
 
         public static string asSQLDateString(DateTime dt)

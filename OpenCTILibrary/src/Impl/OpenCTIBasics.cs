@@ -76,9 +76,8 @@ namespace OpenCTILibrary.Impl
         public static string CreateCallId()
         {
             string callID = String.Empty;
-            Random rnd = _rnd;
             // The upper bound of Next is exclusive, so ids run from 10000000 to 99999998.
-            callID = rnd.Next(10000000, 99999999).ToString();
+            callID = _rnd.Next(10000000, 99999999).ToString();
 
             if (!_usedCallIDs.Contains(callID))
             {

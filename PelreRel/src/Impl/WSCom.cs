@@ -444,8 +444,7 @@ namespace PelreRel.Impl
 
     public static string urlenc(string s)
     {
-      string encoded = HttpUtility.UrlEncode(s);
-      return encoded;
+      return HttpUtility.UrlEncode(s);
     }
 
     public static string fitURL(string url)

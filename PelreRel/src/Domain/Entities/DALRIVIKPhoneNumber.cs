@@ -433,9 +433,7 @@ namespace PelreRel.Domain.Entities
         /// </summary>
         public string getFormat8()
         {
-            string sRet = LocalNumber;
-
-            return sRet;
+            return LocalNumber;
         }
 
         /// <summary>

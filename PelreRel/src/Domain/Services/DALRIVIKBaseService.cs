@@ -191,8 +191,7 @@ namespace PelreRel.Domain.Services
             try
             {
               log.Debug("Storing OCTIWSPollInterval " + iOCTIWSPollInterval + " in Registry...");
-              String dalrivikPath = dalrivikRegistryBasePath;
-              Registry.SetValue(@"HKEY_CURRENT_USER\" + dalrivikPath, "OCTIWSPollInterval", iOCTIWSPollInterval.ToString());
+              Registry.SetValue(@"HKEY_CURRENT_USER\" + dalrivikRegistryBasePath, "OCTIWSPollInterval", iOCTIWSPollInterval.ToString());
             }
             catch (Exception ex)
             {
@@ -240,8 +239,7 @@ namespace PelreRel.Domain.Services
             try
             {
               log.Debug("Storing Language " + iLanguage + " in Registry...");
-              String dalrivikPath = dalrivikRegistryBasePath;
-              Registry.SetValue(@"HKEY_CURRENT_USER\" + dalrivikPath, "Language", iLanguage.ToString());
+              Registry.SetValue(@"HKEY_CURRENT_USER\" + dalrivikRegistryBasePath, "Language", iLanguage.ToString());
             }
             catch (Exception ex)
             {

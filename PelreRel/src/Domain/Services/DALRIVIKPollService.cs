@@ -151,7 +151,7 @@ namespace PelreRel.Domain.Services
                 //Prüfen, ob die PollDatei vorhanden ist. Falls nicht, wird mit Gut beendet
                 if (File.Exists(pollFile))
                 {
-                    string ignoreFile = moveAndGetCallFile(pollFile, pollDir, "ign");
+                    moveAndGetCallFile(pollFile, pollDir, "ign");
                 }
                 res = true;
             }
