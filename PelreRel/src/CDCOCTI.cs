@@ -339,10 +339,10 @@ namespace PelreRel
                     // after 60 quiet ticks, about 30 seconds at 500 ms per tick.
                     timerCount = 0;
                     OpenCTIObject.logMe("Client-Status before updating...");
-                    string oCTIVersionString = string.Empty;
+                    string octiVersion = string.Empty;
                     // The version is added only if the key is missing, so a value already in
                     // OCTISettings is never overwritten.
-                    if (!OpenCTIObject.Head.OCTISettings.TryGetValue("OCTIVersion", out oCTIVersionString))
+                    if (!OpenCTIObject.Head.OCTISettings.TryGetValue("OCTIVersion", out octiVersion))
                     {
                         log.Debug("Add octi version to OCTISettings");
                         OpenCTIObject.Head.OCTISettings.Add("OCTIVersion", Assembly.GetEntryAssembly().GetName().Version.ToString());
@@ -411,13 +411,13 @@ namespace PelreRel
 
                 // The country code from the server wins only when it is non-empty. Otherwise the
                 // local registry value is used.
-                OpenCTISetting reqDialingOptions_reqCountryCodeSetting = Settings["/reqDialingOptions/reqCountryCode"];
-                if (reqDialingOptions_reqCountryCodeSetting != null)
+                OpenCTISetting countryCodeSetting = Settings["/reqDialingOptions/reqCountryCode"];
+                if (countryCodeSetting != null)
                 {
-                    if (!string.IsNullOrEmpty(reqDialingOptions_reqCountryCodeSetting.Value))
+                    if (!string.IsNullOrEmpty(countryCodeSetting.Value))
                     {
-                        log.Info("Using CountryCode " + reqDialingOptions_reqCountryCodeSetting.Value + " set in SF");
-                        DALRIVIKPhoneNumber.setLocalData(reqDialingOptions_reqCountryCodeSetting.Value);
+                        log.Info("Using CountryCode " + countryCodeSetting.Value + " set in SF");
+                        DALRIVIKPhoneNumber.setLocalData(countryCodeSetting.Value);
                     }
                     else
                     {
